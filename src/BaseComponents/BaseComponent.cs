@@ -74,4 +74,44 @@ namespace ZennoTo.BaseComponents {
 		Passive,
 		Other
 	}
+
+	public enum FlagType {
+		Disable = 0,
+		Enable = 1
+	}
+
+	public enum NotifierLevel {
+		Error = 1,
+		Notify = 2
+	}
+
+	public enum LogLevel {
+		Error = 1,
+		Info = 1,
+		LV_INFO = 1,
+		LV_DEBUG = 3
+	}
+
+	public enum ActionValidity {
+		Valid = 1
+	}
+
+	public enum DatabaseConnectionOnly {
+		OnlyConnection = 1
+	}
+
+	public enum EventLogExist {
+		None = 0,
+		Exist = 1
+	}
+
+	public enum TargetServerIPAddressType {
+		Auto = 0,
+		IPv6 = 1
+	}
+
+	public enum WatchdogServiceControl {
+		Refuse = 0,
+		UnControlled = 1
+	}
 }

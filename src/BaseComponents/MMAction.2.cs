@@ -13,49 +13,26 @@ namespace ZennoTo.BaseComponents
     /// <summary>
     /// Monitoring Managerのマスタ基本アクションクラス
     /// </summary>
-    public class MMAction
+    public partial class MMAction
     {
-        #region プロパティ
-        [XmlIgnore]
-        public string Name { get; set; }
-
-        [XmlIgnore]
-        public ActionType Type { get; set; }
-
-        [XmlIgnore]
-        public ActionDirection Direction { get; set; }
-
-        [XmlIgnore]
-        public MMRecovery Recovery { get; set; }
-
-        [XmlElement("validity")]
-        public Int32 Validity { get; set; }
-
-        [XmlElement("checkInterval")]
-        public Int32 CheckInterval { get; set; }
-
-        #endregion
-
-        public WatchdogAction CreateAction(MMTargetServer server, ref ElneBex.Log log)
+        public WSAction CreateAction(MMRecovery recovery, MMTargetServer server, ref ElneBex.Log log)
         {
             if (Validity == 0) { return null; }
 
             switch (Type)
             {
-                case ActionType.ProcessRun:
-                    return new WSActionProcessRun(Name, CheckInterval, Recovery, server, ref log, ((MMActionProcessRun)this).SearchWord);
-                case ActionType.ServiceRun:
-                    return new WSActionServiceRun(Name, CheckInterval, Recovery, server, ref log, ((MMActionServiceRun)this).SearchWord);
+                case ActionType.Process:
+                    return new WSActionProcess(Name, CheckInterval, recovery, server, ref log, ((MMActionProcess)this).Process, ((MMActionProcess)this).Number);
                 case ActionType.Database:
-                    return new WSActionDatabase(Name, CheckInterval, Recovery, server, ref log, Direction, ((MMActionDatabase)this).ThresholdCount,
+                    return new WSActionDatabase(Name, CheckInterval, recovery, server, ref log, Direction, ((MMActionDatabase)this).ThresholdCount,
                                                 ((MMActionDatabase)this).DSN, ((MMActionDatabase)this).User, ((MMActionDatabase)this).Password,
                                                 ((MMActionDatabase)this).ConnectionOnly, ((MMActionDatabase)this).Table,
                                                 ((MMActionDatabase)this).ConnectionTimeout, ((MMActionDatabase)this).CommandTimeout);
                 case ActionType.Hardware:
-                    return new WSActionHardware(Name, CheckInterval, Recovery, server, ref log, ((MMActionHardware)this).ThresholdCount,
+                    return new WSActionHardware(Name, CheckInterval, recovery, server, ref log, ((MMActionHardware)this).ThresholdCount,
                                                 ((MMActionHardware)this).CPUThreshold, ((MMActionHardware)this).RAMThreshold, ((MMActionHardware)this).HDDThreshold);
                 case ActionType.Web:
-                    return new WSActionWeb(Name, CheckInterval, Recovery, server, ref log, Direction, ((MMActionWeb)this).ThresholdCount, ((MMActionWeb)this).URL);
+                    return new WSActionWeb(Name, CheckInterval, recovery, server, ref log, Direction, ((MMActionWeb)this).ThresholdCount, ((MMActionWeb)this).URL);
                 default:
                     return null;
             }

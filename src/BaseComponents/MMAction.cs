@@ -10,7 +10,7 @@ namespace ZennoTo.BaseComponents
 	/// <summary>
 	/// MMActionクラスです。
 	/// </summary>
-	public abstract class MMAction
+	public abstract partial class MMAction
 	{
 		#region Public Properties
 

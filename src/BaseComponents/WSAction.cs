@@ -445,7 +445,7 @@ namespace ZennoTo.BaseComponents
 
                                             infoList.Add(mprocessStart.Process);
                                             infoList.Add(mprocessStart.Argument);
-                                            if (mprocessStart.OSType == OSType.Windows)
+                                            if (mprocessStart.OSType == TargetServerOSType.Windows)
                                             {
                                                 infoList.Add(mprocessStart.WaitTime);
                                                 infoList.Add(mprocessStart.WindowStyle);

@@ -13,6 +13,16 @@ namespace ElneBex
     /// </summary>
     public class Log
     {
+        /// <summary>
+        /// ログレベル (エラー)
+        /// </summary>
+        public const int ERROR = 1;
+
+        /// <summary>
+        /// ログレベル (詳細)
+        /// </summary>
+        public const int INFORM = 3;
+
         //--------------------------------------------------
         // プロパティ
         //--------------------------------------------------

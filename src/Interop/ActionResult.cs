@@ -9,7 +9,7 @@ namespace ZennoTo.Interop {
 		public string FolderPath { get; set; }
 
 		public ActionResult() {
-			this.FolderPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Contoso\\Contoso Orrery\\result");
+			this.FolderPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Obtelio\\ZennoTo\\result");
 		}
 
 		/// <summary>

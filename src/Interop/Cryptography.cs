@@ -39,7 +39,7 @@ namespace ZennoTo.Interop {
 					}
 				}
 			} catch (Exception ex) {
-				m_log.Write(Log.Level.Error, string.Format("Cryptography Error : {0}", ex.ToString()), "Cryptography::EncryptString");
+				m_log.Write(Log.ERROR, string.Format("Cryptography Error : {0}", ex.ToString()), "Cryptography::EncryptString");
 				return string.Empty;
 			}
 		}
@@ -63,7 +63,7 @@ namespace ZennoTo.Interop {
 					}
 				}
 			} catch (Exception ex) { //エラー時はEmptyを返す
-				m_log.Write(Log.Level.Error, string.Format("Cryptography Error : {0}", ex.ToString()), "Cryptography::DecryptString");
+				m_log.Write(Log.ERROR, string.Format("Cryptography Error : {0}", ex.ToString()), "Cryptography::DecryptString");
 				return string.Empty;
 			}
 		}

@@ -13,6 +13,7 @@ using ZennoTo.WatchdogService.Configuration;
 using ZennoTo.WatchdogService.DataTransfer;
 using ZennoTo.WatchdogService.Global;
 using ZennoTo.WatchdogService.Notifiers;
+using ZennoTo.WatchdogService.Recoveries;
 using ZennoTo.BaseComponents;
 using ZennoTo.Interop;
 using ZennoTo.MonitoringManager.Actions;
@@ -47,6 +48,7 @@ namespace WatchdogService
 		
 		private bool m_receiverWatchdogServiceStart;
 		private int m_initialWatchdogServicePort;//a changed port takes effect at the next start
+		private bool m_rebootCompletionChecked;
 		
 		//Notifier Variables
 		private MMNotifierConfiguration m_notifierConfig;
@@ -95,6 +97,15 @@ namespace WatchdogService
 		
 		protected override void OnStart(string[] args)
 		{
+			//Passive mode: the agent on a target server, configured by the watchdog
+			if (Array.IndexOf(args, "passive") >= 0) {
+				WatchdogGlobal.g_serviceActionDirection = ActionDirection.Passive;
+				m_serverConfig.FolderPath = Path.Combine(Environment.GetFolderPath(
+					Environment.SpecialFolder.CommonApplicationData), @"ExampleVendor\ExampleProduct");
+				m_serverConfig.FileName = "passive_server.config";
+				Directory.CreateDirectory(m_serverConfig.FolderPath);
+			}
+			
 			WatchdogGlobal.g_log.Write((int)(WatchdogGlobal.LogType.Normal), 
 						   "Watchdog Service START");
 			WatchdogGlobal.g_log.WriteVersion();
@@ -228,13 +239,13 @@ namespace WatchdogService
 					
 					// Check Notifier setting
 					String notifierTypeString = String.Empty;
-					if (m_notifierConfig.NotifierSetting.MailEnabled == (int)(RuleEnabled.Enabled)) {
+					if (m_notifierConfig.NotifierSetting.MailEnabled == (int)(FlagType.Enable)) {
 						notifierTypeString += "Mail, ";
 					}
-					if (m_notifierConfig.NotifierSetting.BalloonEnabled == (int)(RuleEnabled.Enabled)) {
+					if (m_notifierConfig.NotifierSetting.BalloonEnabled == (int)(FlagType.Enable)) {
 						notifierTypeString += "Balloon, ";
 					}
-					if (m_notifierConfig.NotifierSetting.PopupEnabled == (int)(RuleEnabled.Enabled)) {
+					if (m_notifierConfig.NotifierSetting.PopupEnabled == (int)(FlagType.Enable)) {
 						notifierTypeString += "Popup, ";
 					}
 					if (notifierTypeString.Length != 0) {
@@ -252,7 +263,7 @@ namespace WatchdogService
 					WatchdogGlobal.g_mailEnabled = m_notifierConfig.NotifierSetting.MailEnabled;
 					WatchdogGlobal.g_notifierLevel = m_notifierConfig.NotifierSetting.Level;
 					
-					if (m_notifierConfig.NotifierSetting.MailEnabled == (int)(RuleEnabled.Enabled)) {
+					if (m_notifierConfig.NotifierSetting.MailEnabled == (int)(FlagType.Enable)) {
 						WatchdogGlobal.g_log.Write((int)(WatchdogGlobal.LogType.Normal),
 							String.Format("Notifier Configuration : Mail : " +
 								"MailFromAddress={0}, MailToAddress={1}, " +
@@ -312,15 +323,37 @@ namespace WatchdogService
 							m_serverConfig.WatchdogService.Control.ToString()),
 						"WatchdogService::ReadServerConfig");
 					
-					if (!m_receiverWatchdogServiceStart) {
-						DataReceiverWatchdogService receiver = new DataReceiverWatchdogService(
-			                	ref WatchdogGlobal.g_log);
-						receiver.ListenV4(m_serverConfig.WatchdogService.Port);
-						receiver.ListenV6(m_serverConfig.WatchdogService.Port);
-						m_receiverWatchdogServiceStart = true;
-						m_initialWatchdogServicePort = m_serverConfig.WatchdogService.Port;
+					//Passive mode listens on this target server's port and sends its results to the watchdog
+					int listenPort = m_serverConfig.WatchdogService.Port;
+					if (WatchdogGlobal.g_serviceActionDirection == ActionDirection.Passive) {
+						listenPort = new MMTargetServer().Port;
+						foreach (MMTargetServer serverinfo in m_serverConfig.ServerInfo.Values) {
+							listenPort = serverinfo.Port;
+							break;
+						}
+						WatchdogGlobal.g_watchdogServiceName = m_serverConfig.WatchdogService.Name;
+						WatchdogGlobal.g_watchdogServiceIPAddress = m_serverConfig.WatchdogService.IPAddress;
+						WatchdogGlobal.g_watchdogServiceIPAddressType = m_serverConfig.WatchdogService.IPAddressType;
+						WatchdogGlobal.g_watchdogServicePort = m_serverConfig.WatchdogService.Port;
+						ReportRebootCompletion();
 					}
-					else if (m_initialWatchdogServicePort != m_serverConfig.WatchdogService.Port) {
+					
+					if (!m_receiverWatchdogServiceStart) {
+						if (WatchdogGlobal.g_serviceActionDirection == ActionDirection.Passive) {
+							DataReceiverTargetServer receiver = new DataReceiverTargetServer(
+								ref WatchdogGlobal.g_log);
+							receiver.ListenV4(listenPort);
+							receiver.ListenV6(listenPort);
+						} else {
+							DataReceiverWatchdogService receiver = new DataReceiverWatchdogService(
+			                	ref WatchdogGlobal.g_log);
+							receiver.ListenV4(listenPort);
+							receiver.ListenV6(listenPort);
+						}
+						m_receiverWatchdogServiceStart = true;
+						m_initialWatchdogServicePort = listenPort;
+					}
+					else if (m_initialWatchdogServicePort != listenPort) {
 						WatchdogGlobal.g_log.Write((int)(WatchdogGlobal.LogType.Normal), 
 						String.Format("Server Configuration : Watchdog Service : " +
 							"Changed port is available in the next Watchdog Service startup. : " + 
@@ -1035,7 +1068,8 @@ namespace WatchdogService
 		private void SendPassiveServerConfig(Object passiveServerConfig)
 		{
 			MMServerConfiguration serverConfig = (passiveServerConfig as MMServerConfiguration);
-			if (serverConfig == null) {
+			if (serverConfig == null ||
+				WatchdogGlobal.g_serviceActionDirection == ActionDirection.Passive) {
 				return;
 			}
 			
@@ -1061,6 +1095,36 @@ namespace WatchdogService
 						e.ToString()),
 					"WatchdogService::SendPassiveServerConfig");
 			}
+		}
+		
+		//After a reboot recovery in passive mode, report its completion to the watchdog once it is known
+		private void ReportRebootCompletion()
+		{
+			if (m_rebootCompletionChecked || (String.IsNullOrEmpty(WatchdogGlobal.g_watchdogServiceName) &&
+				String.IsNullOrEmpty(WatchdogGlobal.g_watchdogServiceIPAddress))) {
+				return;
+			}
+			m_rebootCompletionChecked = true;
+			
+			RecoveryHandover handover = new RecoveryHandover();
+			handover.FileName = "reboot.request";
+			RecoveryHandoverGeneral request = handover.ReadRecoveryHandover();
+			if (request == null) {
+				return;
+			}
+			
+			ResultGeneral result = new ResultGeneral();
+			result.ServerName = request.ServerName;
+			result.ActionName = request.ActionName;
+			result.ActionType = request.ActionType;
+			result.ActionDirection = request.ActionDirection;
+			WatchdogGlobal.WriteResult(ActionResultType.RecoveryCompletion, 0, request.RecoveryName + "|",
+				result, new ActionResult(), ref WatchdogGlobal.g_log);
+			File.Delete(Path.Combine(handover.FolderPath, handover.FileName));
+			WatchdogGlobal.g_log.Write((int)(WatchdogGlobal.LogType.Normal), 
+				String.Format("{0} (Action) in {1} (Target Server) : Reboot completion is reported.",
+					request.ActionName, request.ServerName),
+				"WatchdogService::ReportRebootCompletion");
 		}
 		
 		protected override void Dispose(bool disposing)

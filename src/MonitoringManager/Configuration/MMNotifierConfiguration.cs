@@ -20,6 +20,7 @@ namespace ZennoTo.MonitoringManager.Configuration
 
     using ZennoTo.BaseComponents;
     using ZennoTo.MonitoringManager.Notifiers;
+    using static ZennoTo.WatchdogService.Global.WatchdogGlobal;
 
     #endregion
 

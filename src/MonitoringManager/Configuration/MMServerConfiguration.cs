@@ -7,7 +7,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using ElneBex;
 using ZennoTo.BaseComponents;
-using ZennoTo.Default;
 using ZennoTo.Interop;
 using ZennoTo.MonitoringManager.Actions;
 
@@ -501,7 +500,7 @@ namespace ZennoTo.MonitoringManager.Configuration
         {
             this.Name = string.Empty;
             this.IPAddress = string.Empty;
-            this.IPAddressType = (int)WatchdogServiceIPAddressType.Auto;
+            this.IPAddressType = (int)TargetServerIPAddressType.Auto;
             this.Port = 9200;
             this.PollingInterval = 10000;
             this.Control = (int)WatchdogServiceControl.Refuse;

@@ -5,7 +5,6 @@ using ZennoTo.BaseComponents;
 using ZennoTo.Interop;
 using ZennoTo.WatchdogService;
 using ZennoTo.WatchdogService.Global;
-using ZennoTo.MonitoringManager.Common;
 using ZennoTo.MonitoringManager.Configuration;
 
 namespace ZennoTo.MonitoringManager.Recoveries

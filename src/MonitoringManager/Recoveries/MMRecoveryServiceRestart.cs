@@ -1,7 +1,6 @@
 using System;
 using ZennoTo.Interop;
 using ZennoTo.BaseComponents;
-using ZennoTo.MonitoringManager.Global;
 
 namespace ZennoTo.MonitoringManager.Recoveries
 {

@@ -79,7 +79,7 @@ namespace ZennoTo.WatchdogService.Actions
 
 				IPAddress ipAddress = null;
 
-				if (TargetServer.IPAddressType == (byte)TCPIPVType.TCPIPv4)
+				if (TargetServer.IPAddressType == (byte)TargetServerIPAddressType.Auto)
 				{
 					socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -116,7 +116,7 @@ namespace ZennoTo.WatchdogService.Actions
 					}
 				}
 
-				if (TargetServer.IPAddressType == (byte)TCPIPVType.TCPIPv6)
+				if (TargetServer.IPAddressType == (byte)TargetServerIPAddressType.IPv6)
 				{
 					socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
 

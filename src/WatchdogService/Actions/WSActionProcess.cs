@@ -4,7 +4,6 @@ using System.Threading;
 using System.Diagnostics;
 using ZennoTo.Interop;
 using ZennoTo.BaseComponents;
-using ZennoTo.MonitoringManager.Global;
 using ZennoTo.MonitoringManager.Configuration;
 using ZennoTo.WatchdogService.Global;
 

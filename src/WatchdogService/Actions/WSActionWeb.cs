@@ -20,6 +20,7 @@ namespace ZennoTo.WatchdogService.Actions
     using ZennoTo.BaseComponents;
     using ZennoTo.MonitoringManager.Configuration;
     using ZennoTo.WatchdogService.Global;
+    using static ZennoTo.WatchdogService.Global.WatchdogGlobal;
 
     #endregion
 

@@ -89,6 +89,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
             try
             {
                 m_socketV6 = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+                m_socketV6.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
                 m_socketV6.Bind(new IPEndPoint(IPAddress.IPv6Any, port));
                 m_socketV6.Listen(100);
 

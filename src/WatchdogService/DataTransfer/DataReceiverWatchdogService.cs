@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using ElneBex;
 using ZennoTo.BaseComponents;
-using ZennoTo.WatchdogService.Service;
 using ZennoTo.WatchdogService.Global;
 using ZennoTo.Interop;
 
@@ -52,6 +51,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
 			try
 			{
 				m_socketV6 = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+				m_socketV6.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
 				m_socketV6.Bind(new IPEndPoint(IPAddress.IPv6Any, port));
 				m_socketV6.Listen(100);
 				m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), m_socketV6);
@@ -174,7 +174,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
 							throw new Exception("Protocol data decryption failed.");
 
 						//プロトコルの解読チェック
-						if (string.Compare(protocolData.Version, "v1.0.0") == 0 && protocolData.DataType == (int)ProtocolDataType.Expend)
+						if (string.Compare(protocolData.Version, "v1.0.0") == 0 && protocolData.DataType == (int)ProtocolData.DataTypes.MMAction)
 						{
 							socket.Send(
 								WatchdogGlobal.g_bytesEOFSHA,
@@ -206,27 +206,27 @@ namespace ZennoTo.WatchdogService.DataTransfer
 								{
 									case ActionResultType.Success:
 										//info
-										if (WatchdogGlobal.g_notifierLevel == (int)WatchdogNotifierLevel.NotifierLevelInform)
-											result.Notifier = (int)NotifierDisplayFlag.DoDisplay;
+										if (WatchdogGlobal.g_notifierLevel == (int)NotifierLevel.Notify)
+											result.Notifier = (int)FlagType.Enable;
 										// warnとerror ⇒ bypass
 										else
-											result.Notifier = (int)NotifierDisplayFlag.Bypass;
+											result.Notifier = (int)FlagType.Disable;
 										break;
 									case ActionResultType.Failure:
 										//warn
-										if (WatchdogGlobal.g_notifierLevel == (int)WatchdogNotifierLevel.NotifierLevelWarn ||
-											WatchdogGlobal.g_notifierLevel == (int)WatchdogNotifierLevel.NotifierLevelInform)
-											result.Notifier = (int)NotifierDisplayFlag.DoDisplay;
+										if (WatchdogGlobal.g_notifierLevel == (int)NotifierLevel.Error ||
+											WatchdogGlobal.g_notifierLevel == (int)NotifierLevel.Notify)
+											result.Notifier = (int)FlagType.Enable;
 										// errorもinfoもbypass
 										else
-											result.Notifier = (int)NotifierDisplayFlag.Bypass;
+											result.Notifier = (int)FlagType.Disable;
 										break;
 									case ActionResultType.CompleteFailure:
 										//errorかinfoかwarn
-										result.Notifier = (int)NotifierDisplayFlag.DoDisplay;
+										result.Notifier = (int)FlagType.Enable;
 										break;
 									default:
-										result.Notifier = (int)NotifierDisplayFlag.DoDisplay;
+										result.Notifier = (int)FlagType.Enable;
 										break;
 								}
 
@@ -235,8 +235,8 @@ namespace ZennoTo.WatchdogService.DataTransfer
 								actionResult.WriteResult(result);
 
 								//通知
-								if (result.Notifier == (int)NotifierDisplayFlag.DoDisplay &&
-									WatchdogGlobal.g_mailEnabled == (int)WatchdogMailEnabled.MailEnabled)
+								if (result.Notifier == (int)FlagType.Enable &&
+									WatchdogGlobal.g_mailEnabled == (int)FlagType.Enable)
 									WatchdogGlobal.g_notifierMai.Notify(result);
 							}
 						}

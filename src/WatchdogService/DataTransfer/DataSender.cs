@@ -126,7 +126,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
         {
             ProtocolData pd = new ProtocolData();
             pd.Version = "v1.0.0";
-            pd.DataType = (int)DataType.ActionResult;
+            pd.DataType = (int)ProtocolData.DataTypes.MMAction;
             pd.ActionType = result.ActionType;
             pd.InfoList.Add(result.ServerName);
             pd.InfoList.Add(result.ActionName);
@@ -173,7 +173,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
         {
             ProtocolData pd = new ProtocolData();
             pd.Version = "v1.0.0";
-            pd.DataType = (int)DataType.RecoveryRequest;
+            pd.DataType = (int)ProtocolData.DataTypes.MMRecovery;
             pd.RecoveryType = recovery.Type;
             pd.InfoList.Add(result.ServerName);
             pd.InfoList.Add(result.ActionName);
@@ -242,7 +242,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
         {
             ProtocolData pd = new ProtocolData();
             pd.Version = "v1.0.0";
-            pd.DataType = (int)DataType.PassiveServerConfig;
+            pd.DataType = (int)ProtocolData.DataTypes.PassiveServerConfig;
             pd.DataBrief = 0;
             pd.InfoList.Add(passiveServerConfig.GetStringSettings());
 

@@ -5,6 +5,13 @@ namespace ZennoTo.WatchdogService.DataTransfer
 {
 	public class ProtocolData
 	{
+		public enum DataTypes
+		{
+			MMAction = 0,
+			MMRecovery = 1,
+			PassiveServerConfig = 2
+		}
+		
 		public string Version;
 		public int DataType;
 		public ActionType ActionType;

@@ -16,7 +16,6 @@ namespace ZennoTo.WatchdogService.Global
     using ElneBex;
 
     using ZennoTo.BaseComponents;
-    using ZennoTo.ExternalFilter;
     using ZennoTo.Interop;
     using ZennoTo.MonitoringManager.Actions;
     using ZennoTo.MonitoringManager.Configuration;
@@ -33,6 +32,16 @@ namespace ZennoTo.WatchdogService.Global
     /// </summary>
     static class WatchdogGlobal
     {
+        /// <summary>
+        /// ログレベル
+        /// </summary>
+        public enum LogType
+        {
+            Normal = 1,
+            Notify = 1,
+            Reserve = 3
+        }
+
         #region 大域変数
 
         /// <summary>
@@ -153,10 +162,10 @@ namespace ZennoTo.WatchdogService.Global
                 result.Information = info;
                 result.LastUpdate = DateTime.Now;
 
-                // Independent mode writes the result through the action's own output, and Passive
-                // mode sends it to the peer service. Any other mode leaves the filled result
+                // Active mode (the watchdog itself) writes the result through the action's own
+                // output, and Passive mode sends it to the peer service. Any other mode leaves the filled result
                 // unwritten.
-                if (g_serviceActionDirection == ActionDirection.Independent)
+                if (g_serviceActionDirection == ActionDirection.Active)
                 {
                     actionResult.WriteResult(result);
                 }

@@ -75,7 +75,7 @@ namespace ZennoTo.WatchdogService.Notifiers
                 }
 
                 //結果が空欄なら、メソッドを抜ける
-                if (resultGeneral.Response == ActionResultType.Empty)
+                if (resultGeneral.Response == ActionResultType.None)
                 {
                     return;
                 }

@@ -10,7 +10,6 @@ using ZennoTo.BaseComponents;
 using ZennoTo.Interop;
 using ZennoTo.WatchdogService;
 using ZennoTo.WatchdogService.Global;
-using ZennoTo.WatchdogService.FormConductor;
 
 namespace ZennoTo.WatchdogService.Recoveries
 {
