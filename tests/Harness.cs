@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Serialization;
 using Xunit;
 using ZennoTo.BaseComponents;
 using ZennoTo.Interop;
@@ -60,8 +62,28 @@ namespace WatchdogService.Tests
 
         public static ResultGeneral Result(string server, string action)
         {
-            try { return new ActionResult().ReadResult(ResultPath(server, action)); }
+            // read without locking the file, so that the service's next write does not fail
+            try
+            {
+                using (FileStream stream = new FileStream(ResultPath(server, action), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    return (ResultGeneral)new XmlSerializer(typeof(ResultGeneral)).Deserialize(stream);
+                }
+            }
             catch (Exception) { return null; }
+        }
+
+        /// <summary>Reads a file that the service may be writing, without locking it (a locked log stops the service's logging).</summary>
+        public static string ReadShared(string path)
+        {
+            try
+            {
+                using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (IOException) { return ""; }
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds)
@@ -118,6 +140,7 @@ namespace WatchdogService.Tests
 
         public PassiveAgent()
         {
+            Environment.SetEnvironmentVariable("SHUTDOWN_RECORD", Path.Combine(Path.GetTempPath(), "watchdog-shutdown.record"));
             File.Delete(Harness.PassiveConfig);
             File.Delete(Harness.RebootRequest);
             if (Directory.Exists(m_dir)) Directory.Delete(m_dir, true);
@@ -132,7 +155,7 @@ namespace WatchdogService.Tests
 
         public string Log
         {
-            get { try { return File.ReadAllText(Path.Combine(m_dir, "WatchdogService_0001.log")); } catch (IOException) { return ""; } }
+            get { return Harness.ReadShared(Path.Combine(m_dir, "WatchdogService_0001.log")); }
         }
 
         public void Start()
@@ -140,8 +163,9 @@ namespace WatchdogService.Tests
             ProcessStartInfo info = new ProcessStartInfo("mono-service", "-l:passive.lock --no-daemon WatchdogService.exe passive");
             info.WorkingDirectory = m_dir;
             info.UseShellExecute = false;
+            int started = Regex.Matches(Log, "DataReceiverTargetServer is listening. : Port=9201").Count;
             m_process = Process.Start(info);
-            Assert.True(Harness.WaitFor(() => Log.Contains("DataReceiverTargetServer is listening"), 30), Log);
+            Assert.True(Harness.WaitFor(() => Regex.Matches(Log, "DataReceiverTargetServer is listening. : Port=9201").Count > started, 30), Log);
         }
 
         public void Kill()

@@ -117,10 +117,8 @@ namespace TKMP.Net
             message.From.Add(MailboxAddress.Parse(mail.FromAddress));
             foreach (string name in mail.Headers.AllKeys)
             {
-                foreach (string value in mail.Headers.GetValues(name))
-                {
-                    message.Headers.Add(name, value);
-                }
+                // repeated headers (one "To" an address) become one, their values joined by commas
+                message.Headers.Replace(name, mail.Headers[name]);
             }
             MimeKit.TextPart body = new MimeKit.TextPart("plain");
             body.SetText("utf-8", mail.MainPart.Text);
