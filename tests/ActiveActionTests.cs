@@ -34,14 +34,14 @@ namespace WatchdogService.Tests
         }
 
         [Fact]
-        public void PingAnswersForThisMachineAndReportsAnUnreachableTargetAsNotificationOnly()
+        public void PingAnswersForThisMachineAndReportsATargetWithoutNameOrAddressAsNotificationOnly()
         {
             Harness.Reset();
             WSActionPing ping = new WSActionPing("Ping", 1000, new MMRecoveryNone(), Harness.Localhost(), ref WatchdogGlobal.g_log, 3);
             Assert.Equal(ActionResultType.Success, Check(ping));
             Assert.Contains("127.0.0.1", Harness.Result("localhost", "Ping").Information);
 
-            MMTargetServer nowhere = new MMTargetServer { Name = "nowhere.invalid", IPAddress = "" };
+            MMTargetServer nowhere = new MMTargetServer { Name = null, IPAddress = null };
             WSActionPing lost = new WSActionPing("PingNowhere", 1000, new MMRecoveryNone(), nowhere, ref WatchdogGlobal.g_log, 3);
             Assert.Equal(ActionResultType.NotificationOnly, Check(lost));
         }

@@ -62,12 +62,17 @@ namespace WatchdogService.Tests
 
         public static ResultGeneral Result(string server, string action)
         {
-            // read without locking the file, so that the service's next write does not fail
+            return ReadXml<ResultGeneral>(ResultPath(server, action));
+        }
+
+        /// <summary>Reads a result file without locking it, so that the service's next write does not fail.</summary>
+        public static T ReadXml<T>(string path) where T : class
+        {
             try
             {
-                using (FileStream stream = new FileStream(ResultPath(server, action), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
-                    return (ResultGeneral)new XmlSerializer(typeof(ResultGeneral)).Deserialize(stream);
+                    return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
                 }
             }
             catch (Exception) { return null; }

@@ -13,10 +13,10 @@ namespace WatchdogService.Tests
             "<ping><name>{0}Ping</name><checkInterval>500</checkInterval></ping>" +
             "<port><name>{0}Port</name><checkInterval>500</checkInterval><portNumber>" + Harness.WatchdogPort + "</portNumber></port>";
 
-        static WatchdogResultGeneral WatchdogResult()
+        static WatchdogResultGeneral ReadWatchdogResult()
         {
-            try { return new WatchdogResult().ReadResult(); }
-            catch (Exception) { return null; }
+            WatchdogResult file = new WatchdogResult();
+            return Harness.ReadXml<WatchdogResultGeneral>(Path.Combine(file.FolderPath, file.FileName));
         }
 
         [Fact]
@@ -40,9 +40,9 @@ namespace WatchdogService.Tests
                 host.Start();
                 Assert.True(Harness.WaitForResult("localhost", "SvcPing", ActionResultType.Success, 20));
                 Assert.True(Harness.WaitForResult("localhost", "SvcPort", ActionResultType.Success, 20));
-                DateTime first = DateTime.MaxValue;
-                Assert.True(Harness.WaitFor(() => WatchdogResult() != null && (first = WatchdogResult().LastUpdate) < DateTime.MaxValue, 10));
-                Assert.True(Harness.WaitFor(() => WatchdogResult() != null && WatchdogResult().LastUpdate > first, 10));
+                WatchdogResultGeneral first = null;
+                Assert.True(Harness.WaitFor(() => (first = ReadWatchdogResult()) != null, 10));
+                Assert.True(Harness.WaitFor(() => { WatchdogResultGeneral next = ReadWatchdogResult(); return next != null && next.LastUpdate > first.LastUpdate; }, 10));
                 Assert.False(File.Exists(old));
                 Assert.True(File.Exists(recent));
             }
@@ -68,7 +68,7 @@ namespace WatchdogService.Tests
                 Assert.True(Harness.WaitForResult("localhost", "AfterPing", ActionResultType.Success, 20));
 
                 Harness.WriteServerConfig(Harness.Target("localhost", string.Format(Actions, "After")), 1);
-                Assert.True(Harness.WaitFor(() => WatchdogResult() != null && WatchdogResult().Status == 1, 10));
+                Assert.True(Harness.WaitFor(() => { WatchdogResultGeneral result = ReadWatchdogResult(); return result != null && result.Status == 1; }, 10));
                 DateTime stopped = File.GetLastWriteTime(Harness.ResultPath("localhost", "AfterPing"));
                 System.Threading.Thread.Sleep(2000);
                 Assert.Equal(stopped, File.GetLastWriteTime(Harness.ResultPath("localhost", "AfterPing")));
