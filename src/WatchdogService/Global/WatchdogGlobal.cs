@@ -163,8 +163,8 @@ namespace ZennoTo.WatchdogService.Global
                 result.LastUpdate = DateTime.Now;
 
                 // Active mode (the watchdog itself) writes the result through the action's own
-                // output, and Passive mode sends it to the peer service. Any other mode leaves the filled result
-                // unwritten.
+                // output, and Passive mode sends it to the peer service. Any other mode leaves the
+                // filled result unwritten.
                 if (g_serviceActionDirection == ActionDirection.Active)
                 {
                     actionResult.WriteResult(result);
