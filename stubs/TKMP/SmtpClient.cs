@@ -22,13 +22,13 @@ namespace TKMP.Net
     }
 
     /// <summary>
-    /// SASL による SMTP 認証
+    /// サーバが提示する中で最も強い方式で認証する
     /// </summary>
-    public abstract class SaslLogon : ISmtpLogon
+    public class AuthAuto : ISmtpLogon
     {
         protected NetworkCredential Credential { get; private set; }
 
-        protected SaslLogon(string user, string password)
+        public AuthAuto(string user, string password)
         {
             Credential = new NetworkCredential(user, password);
         }
@@ -39,38 +39,35 @@ namespace TKMP.Net
 
         public virtual void Authenticate(MailKit.Net.Smtp.SmtpClient smtp)
         {
-            smtp.Authenticate(CreateMechanism());
+            smtp.Authenticate(Credential);
         }
-
-        protected abstract SaslMechanism CreateMechanism();
-    }
-
-    public class AuthCramMd5 : SaslLogon
-    {
-        public AuthCramMd5(string user, string password) : base(user, password) { }
-        protected override SaslMechanism CreateMechanism() { return new SaslMechanismCramMd5(Credential); }
-    }
-
-    public class AuthLogin : SaslLogon
-    {
-        public AuthLogin(string user, string password) : base(user, password) { }
-        protected override SaslMechanism CreateMechanism() { return new SaslMechanismLogin(Credential); }
-    }
-
-    public class AuthPlain : SaslLogon
-    {
-        public AuthPlain(string user, string password) : base(user, password) { }
-        protected override SaslMechanism CreateMechanism() { return new SaslMechanismPlain(Credential); }
     }
 
     /// <summary>
-    /// サーバが提示する中で最も強い方式で認証する
+    /// CRAM-MD5 で認証する
     /// </summary>
-    public class AuthAuto : SaslLogon
+    public class AuthCramMd5 : AuthAuto
     {
-        public AuthAuto(string user, string password) : base(user, password) { }
-        protected override SaslMechanism CreateMechanism() { return null; }
-        public override void Authenticate(MailKit.Net.Smtp.SmtpClient smtp) { smtp.Authenticate(Credential); }
+        public AuthCramMd5(string user, string password) : base(user, password) { }
+        public override void Authenticate(MailKit.Net.Smtp.SmtpClient smtp) { smtp.Authenticate(new SaslMechanismCramMd5(Credential)); }
+    }
+
+    /// <summary>
+    /// LOGIN で認証する
+    /// </summary>
+    public class AuthLogin : AuthAuto
+    {
+        public AuthLogin(string user, string password) : base(user, password) { }
+        public override void Authenticate(MailKit.Net.Smtp.SmtpClient smtp) { smtp.Authenticate(new SaslMechanismLogin(Credential)); }
+    }
+
+    /// <summary>
+    /// PLAIN で認証する
+    /// </summary>
+    public class AuthPlain : AuthAuto
+    {
+        public AuthPlain(string user, string password) : base(user, password) { }
+        public override void Authenticate(MailKit.Net.Smtp.SmtpClient smtp) { smtp.Authenticate(new SaslMechanismPlain(Credential)); }
     }
 
     /// <summary>
