@@ -61,6 +61,14 @@ namespace WatchdogService.Tests
             Assert.Equal(ActionResultType.Failure, Check(check));
             Assert.Equal(ActionResultType.CompleteFailure, Check(check));
             Assert.Equal(ActionResultType.Failure, Check(check));
+
+            // "localhost" has no IPv6 address here: the configured one is used
+            TcpListener listenerV6 = new TcpListener(IPAddress.IPv6Loopback, 0);
+            listenerV6.Start();
+            MMTargetServer v6 = new MMTargetServer { Name = "localhost", IPAddress = "::1", IPAddressType = (int)TargetServerIPAddressType.IPv6 };
+            WSActionPort checkV6 = new WSActionPort("PortV6", 1000, new MMRecoveryNone(), v6, ref WatchdogGlobal.g_log, 2, ((IPEndPoint)listenerV6.LocalEndpoint).Port);
+            Assert.Equal(ActionResultType.Success, Check(checkV6));
+            listenerV6.Stop();
         }
 
         [Fact]

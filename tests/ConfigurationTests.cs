@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 using ElneBex;
 using ZennoTo.BaseComponents;
@@ -93,6 +94,27 @@ namespace WatchdogService.Tests
         }
 
         [Fact]
+        public void LogReleasesItsMutexWhenTheFileCannotBeWritten()
+        {
+            string folder = TempFolder();
+            string conf = Path.Combine(folder, "log.conf");
+            File.WriteAllText(conf, "<log><directory>" + folder + "</directory><fileBasedName>t</fileBasedName></log>");
+            Log log = new Log(Guid.NewGuid().ToString());
+            Assert.True(log.ReadConfig(conf));
+            string file = Path.Combine(folder, "t_0001.log");
+
+            Directory.CreateDirectory(file);
+            log.Write(Log.ERROR, "lost line");
+            log.Write(Log.ERROR, "lost line", "Test::Write");
+            Directory.Delete(file);
+
+            Thread other = new Thread(() => log.Write(Log.ERROR, "line from another thread")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000));
+            Assert.Contains("line from another thread", File.ReadAllText(file));
+        }
+
+        [Fact]
         public void CryptographyRoundTrip()
         {
             Harness.Reset();
@@ -104,7 +126,7 @@ namespace WatchdogService.Tests
         }
 
         [Fact]
-        public void CryptographyProtocolRoundTripKeepsPipesInsideAndAtTheEndOfFields()
+        public void CryptographyProtocolRoundTripKeepsPipesAndBackslashesInsideAndAtTheEndOfFields()
         {
             Harness.Reset();
             CryptographyProtocol protocol = new CryptographyProtocol(ref WatchdogGlobal.g_log);
@@ -113,6 +135,8 @@ namespace WatchdogService.Tests
             config.Version = "v1.0.0";
             config.DataType = (int)ProtocolData.DataTypes.PassiveServerConfig;
             config.InfoList.Add("a|b");
+            config.InfoList.Add("C:\\dir\\");
+            config.InfoList.Add("next");
             ProtocolData action = new ProtocolData();
             action.Version = "v1.0.0";
             action.DataType = (int)ProtocolData.DataTypes.MMAction;

@@ -1,6 +1,7 @@
 using System;
 using System.Data.Odbc;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Xunit;
 using ZennoTo.BaseComponents;
@@ -61,6 +62,25 @@ namespace WatchdogService.Tests
                 command.Parameters.AddWithValue("marker", "%" + marker);
                 Assert.Equal(2L, Convert.ToInt64(command.ExecuteScalar()));
             }
+        }
+
+        [Fact]
+        public void EventLogEntryStampedToTheWholeSecondOfTheLastCheckIsStillNew()
+        {
+            Harness.Reset();
+            if (!EventLog.SourceExists("WatchdogTest")) EventLog.CreateEventSource("WatchdogTest", "Application");
+            Assert.True(Harness.WaitFor(() => DateTime.Now.Millisecond >= 100 && DateTime.Now.Millisecond < 700, 2));
+            WSActionEventLog action = new WSActionEventLog("EventLogSecond", 1000, new MMRecoveryNone(), Harness.Localhost(), ref WatchdogGlobal.g_log,
+                1, 1, 0, 1, 1, 1, null, null, null, 5, 5, 0, "WatchdogTest|disk failure");
+            DateTime second = DateTime.Now;
+            second = second.AddTicks(-(second.Ticks % TimeSpan.TicksPerSecond));
+
+            // Windows stamps an event to the whole second; Mono's own store keeps milliseconds, so the entry is put there as Windows stamps it
+            string folder = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), "Application");
+            File.WriteAllText(Path.Combine(folder, (Directory.GetFiles(folder, "*.log").Length + 1) + ".log"),
+                "InstanceID: 0\nEntryType: 1\nSource: WatchdogTest\nCategory: 0\nTimeGenerated: " + second.ToString("yyyyMMddHHmmss") +
+                "000\nReplacementStrings: 1\nDisk Failure later in the same second\0");
+            Assert.Equal(ActionResultType.CompleteFailure, Check(action));
         }
 
         [Fact]

@@ -192,13 +192,13 @@ namespace ZennoTo.BaseComponents
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action is started.",
 					this.Name, this.TargetServer.Name), "WSAction::Start");
 
-				this.m_thread = new Thread(new ParameterizedThreadStart(DoLoop));
-				this.m_thread.IsBackground = true;
-				this.m_thread.Start(eventServerFault);
-
 				this.m_threadAlive = true;
 				this.m_eventThreadStopRequest.Reset();
 				this.m_eventThreadEnd.Reset();
+
+				this.m_thread = new Thread(new ParameterizedThreadStart(DoLoop));
+				this.m_thread.IsBackground = true;
+				this.m_thread.Start(eventServerFault);
 			}
 			else
 			{

@@ -316,9 +316,10 @@ namespace ElneBex
                         file = String.Format("{0}_{1}.log", fileBasedName, DateTime.Now.ToString("yyyyMMdd"));
                     }
 
-                    StreamWriter sw = new StreamWriter(file, true, m_encoding);
+                    StreamWriter sw = null;
                     try
                     {
+                        sw = new StreamWriter(file, true, m_encoding);
                         sw.WriteLine(String.Format("{0}    {1}", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff"), message));
                     }
                     finally
@@ -327,8 +328,8 @@ namespace ElneBex
                         {
                             ((IDisposable)sw).Dispose();
                         }
+                        m_mutex.ReleaseMutex();
                     }
-                    m_mutex.ReleaseMutex();
                 }
             }
             catch
@@ -368,9 +369,10 @@ namespace ElneBex
                         file = String.Format("{0}_{1}.log", fileBasedName, DateTime.Now.ToString("yyyyMMdd"));
                     }
 
-                    StreamWriter sw = new StreamWriter(file, true, m_encoding);
+                    StreamWriter sw = null;
                     try
                     {
+                        sw = new StreamWriter(file, true, m_encoding);
                         sw.WriteLine(String.Format("{0}    {1} ({2})", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff"), message, method));
                     }
                     finally
@@ -379,8 +381,8 @@ namespace ElneBex
                         {
                             ((IDisposable)sw).Dispose();
                         }
+                        m_mutex.ReleaseMutex();
                     }
-                    m_mutex.ReleaseMutex();
                 }
             }
             catch

@@ -38,8 +38,10 @@ namespace ZennoTo.Interop {
 					reader.Close();
 					fs.Close();
 				}
-				result.ServerName = ServerName;
-				result.ActionName = ActionName;
+				if (result != null) {
+					result.ServerName = ServerName;
+					result.ActionName = ActionName;
+				}
 				return result;
 			} catch { throw; }
 		}

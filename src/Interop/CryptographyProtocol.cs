@@ -53,7 +53,7 @@ namespace ZennoTo.Interop
                 lock (data.InfoList.SyncRoot)
                 {
                     foreach (String info in data.InfoList)
-                        plainProtocolData += info.Replace("|", "\\|") + '|';
+                        plainProtocolData += info.Replace("\\", "\\\\").Replace("|", "\\|") + '|';
                 }
 
                 if (data.InfoList.Count > 0)
@@ -136,16 +136,17 @@ namespace ZennoTo.Interop
                                 }
                             default:
                                 {
-                                    if (!String.IsNullOrEmpty(info) &&
-                                        String.Compare(info.Substring(info.Length - 1, 1), "\\") == 0)
+                                    // An odd run of trailing backslashes escapes the separator (a backslash itself is sent doubled)
+                                    if ((info.Length - info.TrimEnd('\\').Length) % 2 == 1)
                                     {
-                                        info = info.Remove(info.Length - 1);
+                                        info = info.Remove(info.Length - 1).Replace("\\\\", "\\");
 
                                         infoStrTemp += info;
                                         infoStrTemp += "|";
                                     }
                                     else
                                     {
+                                        info = info.Replace("\\\\", "\\");
                                         if (!String.IsNullOrEmpty(infoStrTemp))
                                         {
                                             data.InfoList.Add(infoStrTemp + info);
@@ -167,7 +168,7 @@ namespace ZennoTo.Interop
                             break;
 
                         string info = plainProtocolData.Substring(indexSep, plainProtocolData.Length - indexSep);
-                        info = info.Replace("\\|", "|");
+                        info = info.Replace("\\|", "|").Replace("\\\\", "\\");
 
                         if (!String.IsNullOrEmpty(infoStrTemp))
                             data.InfoList.Add(infoStrTemp + info);

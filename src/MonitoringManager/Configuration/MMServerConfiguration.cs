@@ -125,18 +125,22 @@ namespace ZennoTo.MonitoringManager.Configuration
         {
             XmlSerializer wsSerializer = new XmlSerializer(typeof(MMWatchdogService));
             XmlSerializer tsSerializer = new XmlSerializer(typeof(MMTargetServer));
-            ArrayList tempTargetServers = new ArrayList();
+            SortedList<string, MMTargetServer> tempTargetServers = new SortedList<string, MMTargetServer>();
 
             int tsID = 0;
             int actionID = 0;
-            while (reader.Read())
+            // Deserializeは次のノードまで読み進めるので、その直後はReadしない
+            bool deserialized = false;
+            while (deserialized || reader.Read())
             {
+                deserialized = false;
                 if (reader.NodeType == XmlNodeType.Element)
                 {
                     // 監視ウォッチドッグサーバー
                     if (reader.LocalName.ToUpper() == "watchdogService".ToUpper())
                     {
                         MMWatchdogService readWatchdogService = wsSerializer.Deserialize(reader) as MMWatchdogService;
+                        deserialized = true;
                         if (readWatchdogService != null)
                         {
                             this.WatchdogService.Name = readWatchdogService.Name;
@@ -166,6 +170,7 @@ namespace ZennoTo.MonitoringManager.Configuration
                         //サーバー情報
                         tsID++;
                         MMTargetServer readTargetServer = tsSerializer.Deserialize(reader) as MMTargetServer;
+                        deserialized = true;
                         if (readTargetServer != null)
                         {
                             // IDに値を格納する
@@ -346,7 +351,8 @@ namespace ZennoTo.MonitoringManager.Configuration
                                     tmpAction.AnalyzeThisRecoveryInfo();
                                 }
                             }
-                            tempTargetServers.Add(readTargetServer);
+                            // 同名のサーバーはここで例外となり、読み込み済みの設定は残る
+                            tempTargetServers.Add(readTargetServer.Name, readTargetServer);
                         }
                     }
                 }
@@ -354,7 +360,7 @@ namespace ZennoTo.MonitoringManager.Configuration
 
             //読み込んだファイル情報を保存
             ClearServerInfo();
-            foreach (MMTargetServer tmpTargetServer in tempTargetServers)
+            foreach (MMTargetServer tmpTargetServer in tempTargetServers.Values)
             {
                 AddServerInfo(tmpTargetServer);
             }
@@ -585,6 +591,7 @@ namespace ZennoTo.MonitoringManager.Configuration
         ///</summary>
         public MMTargetServer()
         {
+            this.Name = string.Empty;
             this.IPAddressType = (int)TargetServerIPAddressType.Auto;
             this.Port = 9201;
             this.RebootWaitingTime = 300000;

@@ -121,7 +121,7 @@ namespace ZennoTo.WatchdogService.Actions
                     WatchdogGlobal.WriteResult(ActionResultType.Success, stopWatch.ElapsedMilliseconds, detail,
                                                Result, ActionResult, ref WatchdogGlobal.g_log);
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is ThreadAbortException))
                 {
                     //NOT OK
                     //連続失敗カウンタを加える

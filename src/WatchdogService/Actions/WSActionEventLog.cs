@@ -137,7 +137,11 @@ namespace ZennoTo.WatchdogService.Actions
                     foreach (EventLogEntry eventLogEntry in theEventLog.Entries)
                     {
                         // メソッド呼び出し日時(＝設定が無効になった日時)前に発生したイベントログは無視
-                        if (DateTime.Compare(m_baseDateTime, eventLogEntry.TimeGenerated) >= 0)
+                        // 秒単位の発生日時は、その秒の終わりまでに発生したものとして比べる
+                        DateTime timeGenerated = eventLogEntry.TimeGenerated;
+                        if (timeGenerated.Ticks % TimeSpan.TicksPerSecond == 0)
+                            timeGenerated = timeGenerated.AddSeconds(1);
+                        if (DateTime.Compare(m_baseDateTime, timeGenerated) >= 0)
                             continue;
 
 
@@ -391,6 +395,11 @@ namespace ZennoTo.WatchdogService.Actions
                         WatchdogGlobal.WriteResult(ActionResultType.NotificationOnly, 0L, str, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                     }
                 }
+
+
+                // 取得したイベントログを解放
+                foreach (EventLog theEventLog in allEventLogs)
+                    theEventLog.Dispose();
             }
             catch (ThreadAbortException x)
             {

@@ -72,6 +72,7 @@ namespace ZennoTo.WatchdogService.Actions
 
                 //再度CPU使用率を取得する
                 firstCPUValue = pcCpuLoad.NextValue();
+                pcCpuLoad.Close();
 
                 //メモリ使用率を計測する
                 //メモリ量などの情報を取得

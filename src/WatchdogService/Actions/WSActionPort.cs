@@ -91,6 +91,9 @@ namespace ZennoTo.WatchdogService.Actions
 								ipAddress = address;
 								break;
 							}
+						// 名前にこのアドレスファミリーのアドレスが無い時もIPアドレスで接続する
+						if (ipAddress == null)
+							throw new SocketException((int)SocketError.HostNotFound);
 					}
 					catch (SocketException se)
 					{
@@ -128,6 +131,9 @@ namespace ZennoTo.WatchdogService.Actions
 								ipAddress = address;
 								break;
 							}
+						// 名前にこのアドレスファミリーのアドレスが無い時もIPアドレスで接続する
+						if (ipAddress == null)
+							throw new SocketException((int)SocketError.HostNotFound);
 					}
 					catch (SocketException se)
 					{
@@ -398,6 +404,10 @@ namespace ZennoTo.WatchdogService.Actions
 							ref WatchdogGlobal.g_log
 						);
 					}
+				}
+				finally
+				{
+					socket.Close();
 				}
 			}
 			catch (ThreadAbortException te)

@@ -126,8 +126,16 @@ namespace ZennoTo.WatchdogService.Actions
 
                     WatchdogGlobal.WriteResult(ActionResultType.Success, stopWatch.ElapsedMilliseconds, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is ThreadAbortException))
                 {
+                    // An error status comes with its response inside the exception: closing it
+                    // releases the connection for the next check.
+                    WebException webException = e as WebException;
+                    if (webException != null && webException.Response != null)
+                    {
+                        webException.Response.Close();
+                    }
+
                     m_internalThresholdCount++;
 
                     this.Log.Write((int)LogType.Notify, string.Format("{0} (Web Object) in {1} (TargetServer Object) : URL={2} : Error : {3}", this.Name, this.TargetServer.Name, this.URL, e.ToString()), "WSActionWeb::Do");

@@ -121,15 +121,21 @@ namespace ZennoTo.WatchdogService.DataTransfer
             try
             {
                 Socket so = (Socket)ar.AsyncState;
-                Socket ss = so.EndAccept(ar);
+                Socket ss;
+                try
+                {
+                    ss = so.EndAccept(ar);
+                }
+                finally
+                {
+                    // 待ち受け(再設定)、受け付けに失敗しても次の接続を待ち受ける
+                    m_socketV4.BeginAccept(new AsyncCallback(AcceptCallbackV4), so);
+                }
                 SocketState ss2 = new SocketState();
                 ss2.WorkSocket = ss;
 
                 // 受信開始
                 ss.BeginReceive(ss2.Buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
-
-                // 待ち受け(再設定)
-                m_socketV4.BeginAccept(new AsyncCallback(AcceptCallbackV4), so);
             }
             catch (ObjectDisposedException e)
             {
@@ -154,15 +160,21 @@ namespace ZennoTo.WatchdogService.DataTransfer
             try
             {
                 Socket so = (Socket)ar.AsyncState;
-                Socket ss = so.EndAccept(ar);
+                Socket ss;
+                try
+                {
+                    ss = so.EndAccept(ar);
+                }
+                finally
+                {
+                    // 待ち受け(再設定)、受け付けに失敗しても次の接続を待ち受ける
+                    m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), so);
+                }
                 SocketState ss2 = new SocketState();
                 ss2.WorkSocket = ss;
 
                 // 受信開始
                 ss.BeginReceive(ss2.Buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
-
-                // 待ち受け(再設定)
-                m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), so);
             }
             catch (ObjectDisposedException e)
             {
@@ -184,6 +196,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
         /// </summary>
         private void ReadCallback(IAsyncResult ar)
         {
+            bool receiving = false;
             try
             {
                 string strConText = string.Empty;
@@ -307,9 +320,10 @@ namespace ZennoTo.WatchdogService.DataTransfer
 
                                     System.Threading.Mutex mutex = new System.Threading.Mutex(false, "Global\\{D0C03DD3-D255-4add-A8DA-6D5889858896}");
                                     mutex.WaitOne();
-                                    StreamWriter sw = new StreamWriter(stringPath, false, System.Text.Encoding.UTF8);
+                                    StreamWriter sw = null;
                                     try
                                     {
+                                        sw = new StreamWriter(stringPath, false, System.Text.Encoding.UTF8);
                                         sw.Write((string)pd.InfoList[0]);
                                     }
                                     finally
@@ -318,8 +332,9 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                         {
                                             ((IDisposable)sw).Dispose();
                                         }
+                                        mutex.ReleaseMutex();
+                                        mutex.Close();
                                     }
-                                    mutex.ReleaseMutex();
                                 }
                             }
                         }
@@ -331,6 +346,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                     {
                         // 再受信
                         pSocket.BeginReceive(ss.Buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), ss);
+                        receiving = true;
                     }
                 }
             }
@@ -345,6 +361,14 @@ namespace ZennoTo.WatchdogService.DataTransfer
             catch (Exception e)
             {
                 m_log.Write(1, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::ReadCallback");
+            }
+            finally
+            {
+                // 受信を続けない接続(受信完了、切断、エラー)は閉じる
+                if (!receiving)
+                {
+                    ((SocketState)ar.AsyncState).WorkSocket.Close();
+                }
             }
         }
     }

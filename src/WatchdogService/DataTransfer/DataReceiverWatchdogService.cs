@@ -76,7 +76,16 @@ namespace ZennoTo.WatchdogService.DataTransfer
 			try
 			{
 				Socket listener = (Socket)ar.AsyncState;
-				Socket socket = listener.EndAccept(ar);
+				Socket socket;
+				try
+				{
+					socket = listener.EndAccept(ar);
+				}
+				finally
+				{
+					//接続の受け付けに失敗しても次の接続を待ち受ける
+					m_socketV4.BeginAccept(new AsyncCallback(AcceptCallbackV4), listener);
+				}
 
 				SocketState state = new SocketState();
 				state.WorkSocket = socket;
@@ -88,8 +97,6 @@ namespace ZennoTo.WatchdogService.DataTransfer
 					new AsyncCallback(ReadCallback),
 					state
 				);
-
-				m_socketV4.BeginAccept(new AsyncCallback(AcceptCallbackV4), listener);
 			}
 			catch (ObjectDisposedException oe)
 			{
@@ -110,7 +117,16 @@ namespace ZennoTo.WatchdogService.DataTransfer
 			try
 			{
 				Socket listener = (Socket)ar.AsyncState;
-				Socket socket = listener.EndAccept(ar);
+				Socket socket;
+				try
+				{
+					socket = listener.EndAccept(ar);
+				}
+				finally
+				{
+					//接続の受け付けに失敗しても次の接続を待ち受ける
+					m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), listener);
+				}
 
 				SocketState state = new SocketState();
 				state.WorkSocket = socket;
@@ -122,8 +138,6 @@ namespace ZennoTo.WatchdogService.DataTransfer
 					new AsyncCallback(ReadCallback),
 					state
 				);
-
-				m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), listener);
 			}
 			catch (ObjectDisposedException oe)
 			{
@@ -142,6 +156,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
 		//データ受信
 		private void ReadCallback(IAsyncResult ar)
 		{
+			bool receiving = false;
 			try
 			{
 				string content = string.Empty;
@@ -243,6 +258,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
 						state.Contents.Length = 0;
 					}
 					else
+					{
 						socket.BeginReceive(
 							state.Buffer,
 							0,
@@ -251,6 +267,8 @@ namespace ZennoTo.WatchdogService.DataTransfer
 							new AsyncCallback(ReadCallback),
 							state
 						);
+						receiving = true;
+					}
 				}
 			}
 			catch (ObjectDisposedException oe)
@@ -264,6 +282,12 @@ namespace ZennoTo.WatchdogService.DataTransfer
 			catch (Exception e)
 			{
 				m_log.Write((int)LogLevel.LV_INFO, string.Format("DataReceiverWatchdogService : Error : {0}", e.ToString()), "DataReceiverWatchdogService::ReadCallback");
+			}
+			finally
+			{
+				//受信を続けない接続(受信完了、切断、エラー)は閉じる
+				if (!receiving)
+					((SocketState)ar.AsyncState).WorkSocket.Close();
 			}
 		}
 	}

@@ -56,6 +56,11 @@ namespace ZennoTo.WatchdogService.DataTransfer
                             break;
                         }
                     }
+                    // 名前にこのアドレスファミリーのアドレスが無い時もIPアドレスで接続する
+                    if (ip == null)
+                    {
+                        throw new SocketException((int)SocketError.HostNotFound);
+                    }
                 }
                 catch (SocketException ex)
                 {
@@ -91,6 +96,11 @@ namespace ZennoTo.WatchdogService.DataTransfer
                             ip = findIP;
                             break;
                         }
+                    }
+                    // 名前にこのアドレスファミリーのアドレスが無い時もIPアドレスで接続する
+                    if (ip == null)
+                    {
+                        throw new SocketException((int)SocketError.HostNotFound);
                     }
                 }
                 catch (SocketException ex)

@@ -239,8 +239,14 @@ namespace ZennoTo.WatchdogService.Notifiers
                 {
                     throw new Exception("Mail could not be sent.");
                 }
-                smtp.SendMail(mail);
-                smtp.Close();
+                try
+                {
+                    smtp.SendMail(mail);
+                }
+                finally
+                {
+                    smtp.Close();
+                }
 
                 this.Log.Write(1, string.Format("{0} (NotifierMail Object) : Mail is sent. : Subject={1}", this.Name, subj), "NotifierMail::SendMail");
             }

@@ -52,11 +52,13 @@ namespace ZennoTo.WatchdogService.Recoveries
                 processStartInfo.UseShellExecute = false;
                 processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-                Process process = Process.Start(processStartInfo);
-                Log.Write(Log.ERROR, String.Format("{0} (Recovery Object) : Process has been started. : Process={1}, Argument={2}, WaitTime={3}ms, WindowStyle=Hidden", Name, (String)infoList[0], (String)infoList[1], (String)infoList[2]), "WSRecoveryProcessStart::Recover");
+                using (Process process = Process.Start(processStartInfo))
+                {
+                    Log.Write(Log.ERROR, String.Format("{0} (Recovery Object) : Process has been started. : Process={1}, Argument={2}, WaitTime={3}ms, WindowStyle=Hidden", Name, (String)infoList[0], (String)infoList[1], (String)infoList[2]), "WSRecoveryProcessStart::Recover");
 
-                if (String.Compare((String)infoList[2], "0") != 0 && !process.WaitForExit(Convert.ToInt32((String)infoList[2])))
-                    throw new Exception("プロセスの待機時間がタイムアウトになりました。");
+                    if (String.Compare((String)infoList[2], "0") != 0 && !process.WaitForExit(Convert.ToInt32((String)infoList[2])))
+                        throw new Exception("プロセスの待機時間がタイムアウトになりました。");
+                }
 
 
                 String recoveryInfoToReturn = Name + '|';

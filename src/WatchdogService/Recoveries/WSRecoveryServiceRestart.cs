@@ -66,20 +66,24 @@ namespace ZennoTo.WatchdogService.Recoveries
                     throw new Exception("データが無効です。");
 				}
 
-                ServiceController sc = new ServiceController((string)infoList[0]);
-                if (sc.Status == ServiceControllerStatus.Stopped ||
-                    sc.Status == ServiceControllerStatus.StopPending)
+                using (ServiceController sc = new ServiceController((string)infoList[0]))
                 {
-                    sc.Start();
-                }
-                else
-                {
-                    if (sc.CanStop)
+                    if (sc.Status == ServiceControllerStatus.Stopped ||
+                        sc.Status == ServiceControllerStatus.StopPending)
                     {
-                        sc.Stop();
-                        sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                        // 停止中なら停止を待ってから起動する (30秒で停止しない時は例外でリカバリー失敗)
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        sc.Start();
                     }
-                    sc.Start();
+                    else
+                    {
+                        if (sc.CanStop)
+                        {
+                            sc.Stop();
+                            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        }
+                        sc.Start();
+                    }
                 }
 
 				// ログ
