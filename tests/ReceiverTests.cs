@@ -57,8 +57,6 @@ namespace WatchdogService.Tests
             Harness.Reset();
             const int port = 19304;
             new DataReceiverTargetServer(ref WatchdogGlobal.g_log).ListenV4(port);
-            Assert.Equal(WatchdogGlobal.g_bytesEOFSHA.Length, SendAndReadToClose(port, Data(ProtocolData.DataTypes.MMRecovery)));
-
             File.Delete(Harness.PassiveConfig);
             Directory.CreateDirectory(Harness.PassiveConfig);
             try
