@@ -82,8 +82,8 @@ namespace WatchdogService.Tests
             Harness.Reset();
             using (FakeMailServer server = new FakeMailServer())
             {
-                WatchdogGlobal.g_notifierMai.MailSetting = MailSetting(server, 2);
-                WatchdogGlobal.g_notifierMai.Notify(NewResult("Web", ActionResultType.Failure, @"URL: http://127.0.0.1/\r\n理由: refused"));
+                WatchdogGlobal.g_notifierMail.MailSetting = MailSetting(server, 2);
+                WatchdogGlobal.g_notifierMail.Notify(NewResult("Web", ActionResultType.Failure, @"URL: http://127.0.0.1/\r\n理由: refused"));
 
                 Assert.True(Harness.WaitFor(() => server.Messages.Count == 1, 20));
                 Assert.Equal(new[] { "SMTP smtpuser smtppass" }, server.Logons);
@@ -101,8 +101,8 @@ namespace WatchdogService.Tests
             Harness.Reset();
             using (FakeMailServer server = new FakeMailServer())
             {
-                WatchdogGlobal.g_notifierMai.MailSetting = MailSetting(server, 5);
-                WatchdogGlobal.g_notifierMai.Notify(NewResult("Web", ActionResultType.Recovery, "Reboot|OSの再起動を行います。"));
+                WatchdogGlobal.g_notifierMail.MailSetting = MailSetting(server, 5);
+                WatchdogGlobal.g_notifierMail.Notify(NewResult("Web", ActionResultType.Recovery, "Reboot|OSの再起動を行います。"));
 
                 Assert.True(Harness.WaitFor(() => server.Messages.Count == 1, 20));
                 Assert.Equal(new[] { "POP popuser poppass" }, server.Logons);
@@ -120,7 +120,7 @@ namespace WatchdogService.Tests
             new DataReceiverWatchdogService(ref WatchdogGlobal.g_log).ListenV4(port);
             using (FakeMailServer server = new FakeMailServer())
             {
-                WatchdogGlobal.g_notifierMai.MailSetting = MailSetting(server, 0);
+                WatchdogGlobal.g_notifierMail.MailSetting = MailSetting(server, 0);
                 WatchdogGlobal.g_mailEnabled = (int)FlagType.Enable;
                 File.Delete(Harness.ResultPath("localhost", "Sent"));
                 new DataSender("localhost", "127.0.0.1", 0, port, ref WatchdogGlobal.g_log)

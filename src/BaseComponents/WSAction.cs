@@ -268,7 +268,7 @@ namespace ZennoTo.BaseComponents
                         if (this.Result.Notifier == 1 && WatchdogGlobal.g_mailEnabled == 1)
                         {
                             // Notifier
-                            WatchdogGlobal.g_notifierMai.Notify(this.Result);
+                            WatchdogGlobal.g_notifierMail.Notify(this.Result);
                         }
 
 						if (this.Result.Response == ActionResultType.CompleteFailure)
@@ -320,7 +320,7 @@ namespace ZennoTo.BaseComponents
 										// Notifier
 										if (WatchdogGlobal.g_mailEnabled == 1)
 										{
-                                            WatchdogGlobal.g_notifierMai.Notify(this.Result);
+                                            WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}
 
 										// DataSender
@@ -353,7 +353,7 @@ namespace ZennoTo.BaseComponents
 										// Notifier
 										if (WatchdogGlobal.g_mailEnabled == 1)
 										{
-                                            WatchdogGlobal.g_notifierMai.Notify(this.Result);
+                                            WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}
 									}
 									catch (SocketException se)
@@ -372,7 +372,7 @@ namespace ZennoTo.BaseComponents
 										// Notifier
 										if (WatchdogGlobal.g_mailEnabled == 1)
 										{
-                                            WatchdogGlobal.g_notifierMai.Notify(this.Result);
+                                            WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}
 									}
 									catch (ServerException)
@@ -395,7 +395,7 @@ namespace ZennoTo.BaseComponents
 										// Notifier
 										if (WatchdogGlobal.g_mailEnabled == 1)
 										{
-                                            WatchdogGlobal.g_notifierMai.Notify(this.Result);
+                                            WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}
 									}
 									break;

@@ -65,7 +65,7 @@ namespace WatchdogService
 				"watchdog_log.conf"));
 			
 			WatchdogGlobal.g_serviceActionDirection = ActionDirection.Active;
-			WatchdogGlobal.g_notifierMai = new NotifierMail(ref WatchdogGlobal.g_log);
+			WatchdogGlobal.g_notifierMail = new NotifierMail(ref WatchdogGlobal.g_log);
 			
 			SHA256 sha256 = new SHA256Managed();
 			WatchdogGlobal.g_bytesEOFSHA = sha256.ComputeHash(
@@ -280,7 +280,7 @@ namespace WatchdogService
 								m_notifierConfig.NotifierMail.POPUser),
 							"WatchdogService::ReadNotifierConfig");
 						
-						WatchdogGlobal.g_notifierMai.MailSetting = m_notifierConfig.NotifierMail;
+						WatchdogGlobal.g_notifierMail.MailSetting = m_notifierConfig.NotifierMail;
 					}
 					
 					return true;

@@ -252,7 +252,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
 								//通知
 								if (result.Notifier == (int)FlagType.Enable &&
 									WatchdogGlobal.g_mailEnabled == (int)FlagType.Enable)
-									WatchdogGlobal.g_notifierMai.Notify(result);
+									WatchdogGlobal.g_notifierMail.Notify(result);
 							}
 						}
 						state.Contents.Length = 0;

@@ -67,7 +67,7 @@ namespace ZennoTo.WatchdogService.Global
         /// <summary>
         /// メール通知に関する機能を管理するインスタンス
         /// </summary>
-        public static NotifierMail g_notifierMai;
+        public static NotifierMail g_notifierMail;
 
         /// <summary>
         /// Watchdog Service 名 (Name or IPAdd)
