@@ -28,7 +28,7 @@ namespace ZennoTo.BaseComponents
 
             this.Log = log;
 
-            Log.Write(1, string.Format("{0} (Notifier Object) : Notifier is instantiated.", this.Name), "Notifier::Notifier");
+            Log.Write(Log.ERROR, string.Format("{0} (Notifier Object) : Notifier is instantiated.", this.Name), "Notifier::Notifier");
         }
 
         public abstract void Notify(ResultGeneral result);

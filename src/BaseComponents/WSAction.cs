@@ -113,7 +113,7 @@ namespace ZennoTo.BaseComponents
 			// ログ出力クラス
 			this.Log = log;
 
-			this.Log.Write(1,
+			this.Log.Write(Log.ERROR,
 				string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action is instantiated. : CheckInterval={2}ms, Recovery={3}",
 				this.Name, this.TargetServer.Name,
                 this.CheckInterval.ToString(), this.Recovery.Name), "WSAction::WSAction");
@@ -159,7 +159,7 @@ namespace ZennoTo.BaseComponents
 			// ログ出力クラス
 			this.Log = log;
 
-			this.Log.Write(1,
+			this.Log.Write(Log.ERROR,
 				string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action is instantiated. : Type={2}, CheckInterval={3}ms, Direction={4}, Recovery={5}",
                 this.Name, this.TargetServer.Name,
 				this.Type.ToString(), this.CheckInterval.ToString(), this.Direction.ToString(), this.Recovery.Name),
@@ -188,7 +188,7 @@ namespace ZennoTo.BaseComponents
 			if (this.m_threadAlive == false)
 			{
 				// ログ
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action is started.",
 					this.Name, this.TargetServer.Name), "WSAction::Start");
 
@@ -203,7 +203,7 @@ namespace ZennoTo.BaseComponents
 			else
 			{
 				// ログ
-				this.Log.Write(3,
+				this.Log.Write(Log.INFORM,
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Thread cannot be started because it has already started.",
 					this.Name, this.TargetServer.Name), "WSAction::Start");
 			}
@@ -220,7 +220,7 @@ namespace ZennoTo.BaseComponents
 				if (this.m_eventThreadEnd.WaitOne(5000) == false)
 				{
 					// ログ
-					this.Log.Write(3,
+					this.Log.Write(Log.INFORM,
 						string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Thread Stop Timeout",
 						this.Name, this.TargetServer.Name), "WSAction::Stop");
 
@@ -234,14 +234,14 @@ namespace ZennoTo.BaseComponents
 				this.m_threadAlive = false;
 
 				// ログ
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action is stopped.",
 					this.Name, this.TargetServer.Name), "WSAction::Stop");
 			}
 			else
 			{
 				// ログ
-				this.Log.Write(3,
+				this.Log.Write(Log.INFORM,
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Thread cannot be stopped because it has not been started.",
 					this.Name, this.TargetServer.Name), "WSAction::Stop");
 			}
@@ -259,7 +259,7 @@ namespace ZennoTo.BaseComponents
 					// チェック実行
 					Do();
 
-					this.Log.Write(1,
+					this.Log.Write(Log.ERROR,
 						string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Result Type : {2}",
 						this.Name, this.TargetServer.Name, this.Result.Response), "WSAction::DoLoop");
 
@@ -273,7 +273,7 @@ namespace ZennoTo.BaseComponents
 
 						if (this.Result.Response == ActionResultType.CompleteFailure)
 						{
-							this.Log.Write(1,
+							this.Log.Write(Log.ERROR,
 								string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Recovery Type : {2}",
 								this.Name, this.TargetServer.Name, this.Recovery.Type.ToString()), "WSAction::DoLoop");
 
@@ -340,7 +340,7 @@ namespace ZennoTo.BaseComponents
 									catch (ObjectDisposedException ode)
 									{
 										// ログ出力
-										this.Log.Write(1,
+										this.Log.Write(Log.ERROR,
 											string.Format("{0} (Action Object) in {1} (TargetServer Object) : Recovery : DataSender : Socket has been closed. : {2}",
 											this.Name, this.TargetServer.Name, ode.ToString()), "WSAction::DoLoop");
 
@@ -359,7 +359,7 @@ namespace ZennoTo.BaseComponents
 									catch (SocketException se)
 									{
 										// ログ出力
-										this.Log.Write(1,
+										this.Log.Write(Log.ERROR,
 											string.Format("{0} (Action Object) in {1} (TargetServer Object) : Recovery : DataSender : Socket Error : {2}",
 											this.Name, this.TargetServer.Name, se.ToString()), "WSAction::DoLoop");
 
@@ -382,7 +382,7 @@ namespace ZennoTo.BaseComponents
 									catch (Exception ex)
 									{
 										// ログ出力
-										this.Log.Write(1,
+										this.Log.Write(Log.ERROR,
 											string.Format("{0} (Action Object) in {1} (TargetServer Object) : Recovery : DataSender : Error : {2}",
 											this.Name, this.TargetServer.Name, ex.ToString()), "WSAction::DoLoop");
 
@@ -406,7 +406,7 @@ namespace ZennoTo.BaseComponents
 					else if (WatchdogGlobal.g_serviceActionDirection == ActionDirection.Passive &&
 						this.Result.Response == ActionResultType.CompleteFailure)
 					{
-						this.Log.Write(1,
+						this.Log.Write(Log.ERROR,
 							string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Recovery Type : {2}",
 							this.Name, this.TargetServer.Name, this.Recovery.Type.ToString()), "WSAction::DoLoop");
 
@@ -497,7 +497,7 @@ namespace ZennoTo.BaseComponents
 								catch (Exception ex)
 								{
 									// ログ出力
-									this.Log.Write(1,
+									this.Log.Write(Log.ERROR,
 										string.Format("{0} (Action Object) in {1} (TargetServer Object) : Recovery : Error : {2}",
 										this.Name, this.TargetServer.Name, ex.ToString()), "WSAction::DoLoop");
 
@@ -518,7 +518,7 @@ namespace ZennoTo.BaseComponents
 			{
 				this.m_threadAlive = false;
 
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}",
 					this.Name, this.TargetServer.Name, tae.ToString()), "WSAction::DoLoop");
 			}
@@ -531,7 +531,7 @@ namespace ZennoTo.BaseComponents
 					((ManualResetEvent)eventServerFault).Set();
 				}
 
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Thread Server Exception : {2}",
 					this.Name, this.TargetServer.Name, se.ToString()), "WSAction::DoLoop");
 			}
@@ -544,7 +544,7 @@ namespace ZennoTo.BaseComponents
 					((ManualResetEvent)eventServerFault).Set();
 				}
 
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Action Object) in {1} (TargetServer Object) : Action Thread Error : {2}",
 					this.Name, this.TargetServer.Name, ex.ToString()), "WSAction::DoLoop");
 			}

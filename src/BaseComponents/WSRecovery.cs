@@ -83,7 +83,7 @@ namespace ZennoTo.BaseComponents
 			this.Result = result;
 			this.ActionResult = actionResult;
 			this.Log = log;
-            this.Log.Write(1,
+            this.Log.Write(Log.ERROR,
                 string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}",
                 this.Name, this.Type.ToString()), "WSRecovery::WSRecovery");
 		}

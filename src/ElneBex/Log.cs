@@ -45,7 +45,7 @@ namespace ElneBex
         /// <summary>
         /// ログレベル
         /// </summary>
-        private int m_level = 1;
+        private int m_level = ERROR;
 
         /// <summary>
         /// ログローテーション
@@ -410,7 +410,7 @@ namespace ElneBex
         /// </summary>
         public void WriteVersion()
         {
-            Write(1, GetModuleVersion());
+            Write(ERROR, GetModuleVersion());
         }
     }
 }

@@ -98,7 +98,7 @@ namespace ZennoTo.MonitoringManager.Configuration
             string path = Path.Combine(this.FolderPath, this.FileName);
             if (File.Exists(path) == false)
             {
-                m_log.Write(1, "Setting File does not exist.", "MMServerConfiguration::ReadSettings");
+                m_log.Write(Log.ERROR, "Setting File does not exist.", "MMServerConfiguration::ReadSettings");
                 return;
             }
 
@@ -113,11 +113,11 @@ namespace ZennoTo.MonitoringManager.Configuration
                 {
                     this.ReadXml(reader);
                 }
-                m_log.Write(1, "ReadSettings has been succeeded.", "MMServerConfiguration::ReadSettings");
+                m_log.Write(Log.ERROR, "ReadSettings has been succeeded.", "MMServerConfiguration::ReadSettings");
             }
             catch
             {
-                m_log.Write(1, "ReadSettings has been failed.", "MMServerConfiguration::ReadSettings");
+                m_log.Write(Log.ERROR, "ReadSettings has been failed.", "MMServerConfiguration::ReadSettings");
                 throw;
             }
         }
@@ -393,11 +393,11 @@ namespace ZennoTo.MonitoringManager.Configuration
                 {
                     this.WriteXml(writer);
                 }
-                m_log.Write(1, "WriteSettings has been succeeded.", "MMServerConfiguration::WriteSettings");
+                m_log.Write(Log.ERROR, "WriteSettings has been succeeded.", "MMServerConfiguration::WriteSettings");
             }
             catch
             {
-                m_log.Write(1, "WriteSettings has been failed.", "MMServerConfiguration::WriteSettings");
+                m_log.Write(Log.ERROR, "WriteSettings has been failed.", "MMServerConfiguration::WriteSettings");
                 throw;
             }
         }
@@ -422,12 +422,12 @@ namespace ZennoTo.MonitoringManager.Configuration
                 {
                     this.WriteXml(writer);
                 }
-                m_log.Write(1, "GetStringSettings has been succeeded.", "MMServerConfiguration::GetStringSettings");
+                m_log.Write(Log.ERROR, "GetStringSettings has been succeeded.", "MMServerConfiguration::GetStringSettings");
                 return strBuilder.ToString().Replace("encoding=\"utf-16\"?>", "encoding=\"utf-8\"?>");
             }
             catch
             {
-                m_log.Write(1, "GetStringSettings has been failed.", "MMServerConfiguration::GetStringSettings");
+                m_log.Write(Log.ERROR, "GetStringSettings has been failed.", "MMServerConfiguration::GetStringSettings");
                 throw;
             }
         }

@@ -68,7 +68,7 @@ namespace ZennoTo.WatchdogService.Actions
         {
             try
             {
-                this.Log.Write(3,
+                this.Log.Write(Log.INFORM,
                     string.Format("{0} (Cutom Object) in {1} (TargetServer Object) : Custom Action Starting...", this.Name, this.TargetServer.Name), "WSActionCustom::Do");
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
@@ -93,7 +93,7 @@ namespace ZennoTo.WatchdogService.Actions
                     //成功
                     //しきい値カウントをリセットする
                     m_internalThresholdCount = 0;
-                    this.Log.Write(1,
+                    this.Log.Write(Log.ERROR,
                         string.Format("{0} (Cutom Object) in {1} (TargetServer Object) : DLL={2} : Custom Action succeeded.", 
                             this.Name, 
                             this.TargetServer.Name, 
@@ -107,7 +107,7 @@ namespace ZennoTo.WatchdogService.Actions
                     //失敗
                     //しきい値カウントをカウントアップする
                     m_internalThresholdCount++;
-                    this.Log.Write(1,
+                    this.Log.Write(Log.ERROR,
                         string.Format("{0} (Cutom Object) in {1} (TargetServer Object) : DLL={2} : Custom Action failed. : Failure Count={3} of {4}",
                             this.Name, 
                             this.TargetServer.Name,
@@ -137,12 +137,12 @@ namespace ZennoTo.WatchdogService.Actions
             }
             catch (ThreadAbortException tae)
             {
-                this.Log.Write(1,
+                this.Log.Write(Log.ERROR,
                     string.Format("{0} (Cutom Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}", this.Name, this.TargetServer.Name, tae.ToString()), "WSActionCustom::Do");
             }
             catch (Exception ex)
             {
-                this.Log.Write(1,
+                this.Log.Write(Log.ERROR,
                     string.Format("{0} (Cutom Object) in {1} (TargetServer Object) : Error : {2}", this.Name, this.TargetServer.Name, ex.ToString()), "WSActionCustom::Do");
 
                 string s = string.Format("実行時エラー: {0}", ex.Message.Replace("\r\n", "\\r\\n"));

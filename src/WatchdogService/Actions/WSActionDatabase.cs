@@ -56,7 +56,7 @@ namespace ZennoTo.WatchdogService.Actions
 
             try
             {
-                Log.Write(3, string.Format("{0} (Database Object) in {1} (TargetServer Object) : Database Accessing...",
+                Log.Write(Log.INFORM, string.Format("{0} (Database Object) in {1} (TargetServer Object) : Database Accessing...",
                                             Name, TargetServer.Name), "WSActionDatabase::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 OdbcConnectionStringBuilder builder = new OdbcConnectionStringBuilder();
@@ -114,7 +114,7 @@ namespace ZennoTo.WatchdogService.Actions
                     //連続失敗カウンタをクリア
                     m_internalThresholdCount = 0;
 
-                    Log.Write(1, string.Format("{0} (Database Object) in {1} (TargetServer Object) : DSN={2} ({3}) : Access succeeded.",
+                    Log.Write(Log.ERROR, string.Format("{0} (Database Object) in {1} (TargetServer Object) : DSN={2} ({3}) : Access succeeded.",
                                                 Name, TargetServer.Name, DSN, checkItem), "WSActionDatabase::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                     string detail = "DSN: " + string.Format("{0} ({1})", DSN, checkItem) + @"\r\n" + "正常に応答しました。";
@@ -127,10 +127,10 @@ namespace ZennoTo.WatchdogService.Actions
                     //連続失敗カウンタを加える
                     m_internalThresholdCount++;
 
-                    Log.Write(1, string.Format("{0} (Database Object) in {1} (TargetServer Object) : DSN={2} ({3}) : Error : {4}",
+                    Log.Write(Log.ERROR, string.Format("{0} (Database Object) in {1} (TargetServer Object) : DSN={2} ({3}) : Error : {4}",
                                                 Name, TargetServer.Name, DSN, checkItem, e.ToString()), "WSActionDatabase::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
-                    Log.Write(1, string.Format("{0} (Database Object) in {1} (TargetServer Object) : DSN={2} ({3}) : Access failed. : Failure Count={4} of {5}",
+                    Log.Write(Log.ERROR, string.Format("{0} (Database Object) in {1} (TargetServer Object) : DSN={2} ({3}) : Access failed. : Failure Count={4} of {5}",
                                                 Name, TargetServer.Name, DSN, checkItem, m_internalThresholdCount.ToString(), ThresholdCount.ToString()),
                                                 "WSActionDatabase::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
@@ -155,12 +155,12 @@ namespace ZennoTo.WatchdogService.Actions
             }
             catch (ThreadAbortException e)
             {
-                Log.Write(1, string.Format("{0} (Database Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}",
+                Log.Write(Log.ERROR, string.Format("{0} (Database Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}",
                                             Name, TargetServer.Name, e.ToString()), "WSActionDatabase::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
             }
             catch (Exception e)
             {
-                Log.Write(1, string.Format("{0} (Database Object) in {1} (TargetServer Object) : Error : {2}",
+                Log.Write(Log.ERROR, string.Format("{0} (Database Object) in {1} (TargetServer Object) : Error : {2}",
                                             Name, TargetServer.Name, e.ToString()), "WSActionDatabase::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 string detail = string.Format("DSN: {0} ({1})", DSN, checkItem) + @"\r\n" + string.Format("実行時エラー: {0}", e.Message.Replace("\r\n", @"\r\n"));

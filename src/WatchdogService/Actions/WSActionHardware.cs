@@ -48,7 +48,7 @@ namespace ZennoTo.WatchdogService.Actions
         {
             try
             {
-                Log.Write(3, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : Hardware Utilization Checking...",
+                Log.Write(Log.INFORM, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : Hardware Utilization Checking...",
                                             Name, TargetServer.Name), "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 //処理時間計測開始
@@ -103,14 +103,14 @@ namespace ZennoTo.WatchdogService.Actions
 
                 stopWatch.Stop();
 
-                Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : CPU Utilization : {2:f}%",
+                Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : CPU Utilization : {2:f}%",
                                             Name, TargetServer.Name, firstCPUValue), "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 //詳細情報格納用
                 string strDetail = "CPU使用率: " + string.Format("{0:f}% (閾値: " + CPUThreshold.ToString() + "%)",
                                                                  firstCPUValue) + @"\r\n";
 
-                Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : RAM Utilization : {2:f}% ({3} / {4})",
+                Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : RAM Utilization : {2:f}% ({3} / {4})",
                                             Name, TargetServer.Name, usedRamPercent, GetSizeWithUnit(usedRam), GetSizeWithUnit(totalRam)),
                                             "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
@@ -124,7 +124,7 @@ namespace ZennoTo.WatchdogService.Actions
                         long totalUsedSize = drive.TotalSize - drive.TotalFreeSpace;
                         totalUsedPercent = ((float)totalUsedSize / (float)drive.TotalSize) * 100;
 
-                        Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : HDD Utilization : {2} ({3}) {4:f}% ({5} / {6})",
+                        Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : HDD Utilization : {2} ({3}) {4:f}% ({5} / {6})",
                                             Name, TargetServer.Name, drive.Name, drive.DriveFormat, totalUsedPercent,
                                             GetSizeWithUnit(Convert.ToUInt64(totalUsedSize)), GetSizeWithUnit(Convert.ToUInt64(drive.TotalSize))),
                                             "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
@@ -159,7 +159,7 @@ namespace ZennoTo.WatchdogService.Actions
                         //連続失敗カウンタを加える
                         m_internalCPUThresholdCount++;
 
-                        Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : CPU utilization is above threshold. : Failure Count={2} of {3}",
+                        Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : CPU utilization is above threshold. : Failure Count={2} of {3}",
                                                     Name, TargetServer.Name, m_internalCPUThresholdCount.ToString(), ThresholdCount.ToString()),
                                                     "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
@@ -179,7 +179,7 @@ namespace ZennoTo.WatchdogService.Actions
                         //連続失敗カウンタを加える
                         m_internalRAMThresholdCount++;
 
-                        Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : RAM utilization is above threshold. : Failure Count={2} of {3}",
+                        Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : RAM utilization is above threshold. : Failure Count={2} of {3}",
                                                     Name, TargetServer.Name, m_internalRAMThresholdCount.ToString(), ThresholdCount.ToString()),
                                                     "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
@@ -199,7 +199,7 @@ namespace ZennoTo.WatchdogService.Actions
                         //連続失敗カウンタを加える
                         m_internalHDDThresholdCount++;
 
-                        Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : HDD utilization is above threshold. : Failure Count={2} of {3}",
+                        Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : HDD utilization is above threshold. : Failure Count={2} of {3}",
                                                     Name, TargetServer.Name, m_internalHDDThresholdCount.ToString(), ThresholdCount.ToString()),
                                                     "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
@@ -238,12 +238,12 @@ namespace ZennoTo.WatchdogService.Actions
             }
             catch (ThreadAbortException e)
             {
-                Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}",
+                Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}",
                                             Name, TargetServer.Name, e.ToString()), "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
             }
             catch (Exception e)
             {
-                Log.Write(1, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : Error : {2}",
+                Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : Error : {2}",
                                             Name, TargetServer.Name, e.ToString()), "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
                 string strDetail = string.Format("実行時エラー: {0}", e.Message.Replace("\r\n", @"\r\n"));
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Diagnostics;
+using ElneBex;
 using ZennoTo.Interop;
 using ZennoTo.BaseComponents;
 using ZennoTo.MonitoringManager.Configuration;
@@ -62,7 +63,7 @@ namespace ZennoTo.WatchdogService.Actions
         {
             try
             {
-                Log.Write(3, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Active Process Checking...", Name, TargetServer.Name), "WSActionProcess::Do");
+                Log.Write(Log.INFORM, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Active Process Checking...", Name, TargetServer.Name), "WSActionProcess::Do");
 
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
@@ -83,24 +84,24 @@ namespace ZennoTo.WatchdogService.Actions
 
                 if (nNumberOfProcesses >= Number)
                 {
-                    Log.Write(1, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Process={2}, ProcessNumber={3} : Number of active processes is enough. : Current Number Of Processes={4}", Name, TargetServer.Name, Process, Number.ToString(), nNumberOfProcesses.ToString()), "WSActionProcess::Do");
+                    Log.Write(Log.ERROR, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Process={2}, ProcessNumber={3} : Number of active processes is enough. : Current Number Of Processes={4}", Name, TargetServer.Name, Process, Number.ToString(), nNumberOfProcesses.ToString()), "WSActionProcess::Do");
                     string stringInfo = string.Format("プロセス: {0} ({1} 以上)\\r\\nプロセスは正常に起動しています。 (現在のプロセス数: {2})", Process, Number.ToString(), nNumberOfProcesses.ToString());
                     WatchdogGlobal.WriteResult(ActionResultType.Success, sw.ElapsedMilliseconds, stringInfo, Result, ActionResult, ref WatchdogGlobal.g_log);
                 }
                 else
                 {
-                    Log.Write(1, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Process={2}, ProcessNumber={3} : Number of active processes is not enough. : Current Number Of Processes={4}", Name, TargetServer.Name, Process, Number.ToString(), nNumberOfProcesses.ToString()), "WSActionProcess::Do");
+                    Log.Write(Log.ERROR, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Process={2}, ProcessNumber={3} : Number of active processes is not enough. : Current Number Of Processes={4}", Name, TargetServer.Name, Process, Number.ToString(), nNumberOfProcesses.ToString()), "WSActionProcess::Do");
                     string stringInfo = string.Format("プロセス: {0} ({1} 以上)\\r\\n理由: プロセス数が不足しています。 (現在のプロセス数: {2})", Process, Number.ToString(), nNumberOfProcesses.ToString());
                     WatchdogGlobal.WriteResult(ActionResultType.CompleteFailure, 0, stringInfo, Result, ActionResult, ref WatchdogGlobal.g_log);
                 }
             }
             catch(ThreadAbortException te)
             {
-                Log.Write(1, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}", Name, TargetServer.Name, te.ToString()), "WSActionProcess::Do");
+                Log.Write(Log.ERROR, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Action Thread is aborted. : {2}", Name, TargetServer.Name, te.ToString()), "WSActionProcess::Do");
             }
             catch(Exception e)
             {
-                Log.Write(1, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Error : {2}", Name, TargetServer.Name, e.ToString()), "WSActionProcess::Do");
+                Log.Write(Log.ERROR, string.Format("{0} (Process Object) in {1} (TargetServer Object) : Error : {2}", Name, TargetServer.Name, e.ToString()), "WSActionProcess::Do");
                 string stringInfo = string.Format("プロセス: {0} ({1} 以上)\\r\\n実行時エラー: {2}", Process, Number.ToString(), e.Message.Replace("\r\n", "\\r\\n"));
                 WatchdogGlobal.WriteResult(ActionResultType.NotificationOnly, 0, stringInfo, Result, ActionResult, ref WatchdogGlobal.g_log);
             }

@@ -95,7 +95,7 @@ namespace ZennoTo.WatchdogService.Configuration
             this.m_log = log;
 
             ///ここでログを使用して、TargetServer オブジェクトがインスタンス化されました、ことを書き出す
-            this.m_log.Write(1,
+            this.m_log.Write(Log.ERROR,
                 string.Format("{0} (TargetServer Object) : TargetServer is instantiated. : IPAddress={1}, Port={2}, Type={3}, OSType={4}, RebootWaitingTime={5}ms",
                     this.Name, 
                     this.IPAddress, 
@@ -125,7 +125,7 @@ namespace ZennoTo.WatchdogService.Configuration
                     if (ac.Name.ToUpper() == action.Name.ToUpper())
                     {
                         ///ログを使用して、アクションが TargetServer に存在していて重複するのでアクションは追加されませんでした、ことを書き出す
-                        this.m_log.Write(3,
+                        this.m_log.Write(Log.INFORM,
                             string.Format("{0} (TargetServer Object) : Action cannot be added because it already belongs to TargetServer. : {1}",
                                 this.Name, 
                                 action.Name), 
@@ -139,7 +139,7 @@ namespace ZennoTo.WatchdogService.Configuration
             this.m_actionList.Add(action);
 
             ///ログを使用して、TargetServer にアクションが追加されました、ことを書き出す
-            this.m_log.Write(1,
+            this.m_log.Write(Log.ERROR,
                 string.Format("{0} (TargetServer Object) : TargetServer adds an action. : {1}",
                     this.Name, 
                     action.Name), 
@@ -169,7 +169,7 @@ namespace ZennoTo.WatchdogService.Configuration
                         this.m_actionList.Remove(ac);
 
                         ///ログを使用して、TargetServer のアクションが削除されました、ことを書き出す
-                        this.m_log.Write(1,
+                        this.m_log.Write(Log.ERROR,
                             string.Format("{0} (TargetServer Object) : TargetServer removes an action. : {1}",
                                 this.Name, 
                                 name), 
@@ -179,7 +179,7 @@ namespace ZennoTo.WatchdogService.Configuration
                 }
             }
             ///ログを使用して、アクションが TargetServer に存在しないので、アクションは削除されませんでした、ことを書き出す
-            this.m_log.Write(3,
+            this.m_log.Write(Log.INFORM,
                 string.Format("{0} (TargetServer Object) : Action cannot be removed because it does not belong to TargetServer. : {1}",
                     this.Name, 
                     name), 
@@ -204,7 +204,7 @@ namespace ZennoTo.WatchdogService.Configuration
             System.GC.Collect();
 
             //ログを記します
-            this.m_log.Write(1,
+            this.m_log.Write(Log.ERROR,
                 string.Format("{0} (TargetServer Object) : All actions are cleared.", this.Name), "WSTargetServer::ClearAllActions");
         }
 
@@ -231,7 +231,7 @@ namespace ZennoTo.WatchdogService.Configuration
                 foreach (WSAction ac in this.m_actionList)
                 {
                     ///ログを使用して、TargetServer でアクションが開始されました、ことを書き出す
-                    this.m_log.Write(1,
+                    this.m_log.Write(Log.ERROR,
                         string.Format("{0} (TargetServer Object) : TargetServer starts an action. : {1}",
                             this.Name, 
                             ac.Name), 

@@ -4,6 +4,7 @@ using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
+using ElneBex;
 using ZennoTo.WatchdogService.Global;
 
 namespace ZennoTo.WatchdogService.DataTransfer
@@ -44,7 +45,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
             // ログ
             m_log = log;
 
-            m_log.Write(1, "DataReceiverTargetServer is instantiated.", "DataReceiverTargetServer::DataReceiverTargetServer");
+            m_log.Write(Log.ERROR, "DataReceiverTargetServer is instantiated.", "DataReceiverTargetServer::DataReceiverTargetServer");
         }
 
 
@@ -63,19 +64,19 @@ namespace ZennoTo.WatchdogService.DataTransfer
                 // 受信開始
                 m_socketV4.BeginAccept(new AsyncCallback(AcceptCallbackV4), m_socketV4);
 
-                m_log.Write(1, string.Format("DataReceiverTargetServer is listening. : Port={0}", port.ToString()), "DataReceiverTargetServer::ListenV4");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer is listening. : Port={0}", port.ToString()), "DataReceiverTargetServer::ListenV4");
             }
             catch (ObjectDisposedException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::ListenV4");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::ListenV4");
             }
             catch (SocketException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV4");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV4");
             }
             catch (Exception e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV4");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV4");
             }
         }
 
@@ -96,19 +97,19 @@ namespace ZennoTo.WatchdogService.DataTransfer
                 // 受信開始
                 m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), m_socketV6);
 
-                m_log.Write(1, string.Format("DataReceiverTargetServer is listening. : Port={0}", port.ToString()), "DataReceiverTargetServer::ListenV6");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer is listening. : Port={0}", port.ToString()), "DataReceiverTargetServer::ListenV6");
             }
             catch (ObjectDisposedException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::ListenV6");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::ListenV6");
             }
             catch (SocketException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV6");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV6");
             }
             catch (Exception e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV6");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::ListenV6");
             }
         }
 
@@ -139,15 +140,15 @@ namespace ZennoTo.WatchdogService.DataTransfer
             }
             catch (ObjectDisposedException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV4");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV4");
             }
             catch (SocketException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV4");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV4");
             }
             catch (Exception e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV4");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV4");
             }
         }
 
@@ -178,15 +179,15 @@ namespace ZennoTo.WatchdogService.DataTransfer
             }
             catch (ObjectDisposedException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV6");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV6");
             }
             catch (SocketException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV6");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV6");
             }
             catch (Exception e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV6");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::AcceptCallbackV6");
             }
         }
 
@@ -215,7 +216,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
 
                     if (strConText.IndexOf(WatchdogGlobal.g_stringEOFSHA) != -1)
                     {
-                        m_log.Write(3, "DataReceiverTargetServer : Data is received.", "DataReceiverTargetServer::ReadCallback");
+                        m_log.Write(Log.INFORM, "DataReceiverTargetServer : Data is received.", "DataReceiverTargetServer::ReadCallback");
 
                         // 終了文字列を除去
                         strConText = strConText.Remove(strConText.IndexOf(WatchdogGlobal.g_stringEOFSHA));
@@ -252,7 +253,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                         case ZennoTo.BaseComponents.RecoveryType.Reboot:
                                             {
                                                 // リカバリ(Reboot)
-                                                m_log.Write(1, string.Format("DataReceiverTargetServer : Reboot Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
+                                                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Reboot Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
                                                 ZennoTo.WatchdogService.Recoveries.WSRecoveryReboot rr = new ZennoTo.WatchdogService.Recoveries.WSRecoveryReboot(ref WatchdogGlobal.g_log);
                                                 rr.Result.ServerName = (string)pd.InfoList[0];
                                                 rr.Result.ActionName = (string)pd.InfoList[1];
@@ -266,7 +267,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                         case ZennoTo.BaseComponents.RecoveryType.ProcessStart:
                                             {
                                                 // リカバリ(ProcessStart)
-                                                m_log.Write(1, string.Format("DataReceiverTargetServer : ProcessStart Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
+                                                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : ProcessStart Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
                                                 ZennoTo.WatchdogService.Recoveries.WSRecoveryProcessStart rps = new ZennoTo.WatchdogService.Recoveries.WSRecoveryProcessStart(ref WatchdogGlobal.g_log);
                                                 rps.Result.ServerName = (string)pd.InfoList[0];
                                                 rps.Result.ActionName = (string)pd.InfoList[1];
@@ -280,7 +281,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                         case ZennoTo.BaseComponents.RecoveryType.ServiceRestart:
                                             {
                                                 // リカバリ(ServiceRestart)
-                                                m_log.Write(1, string.Format("DataReceiverTargetServer : ServiceRestart Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
+                                                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : ServiceRestart Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
                                                 ZennoTo.WatchdogService.Recoveries.WSRecoveryServiceRestart rps = new ZennoTo.WatchdogService.Recoveries.WSRecoveryServiceRestart(ref WatchdogGlobal.g_log);
                                                 rps.Result.ServerName = (string)pd.InfoList[0];
                                                 rps.Result.ActionName = (string)pd.InfoList[1];
@@ -294,7 +295,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                         case ZennoTo.BaseComponents.RecoveryType.Custom:
                                             {
                                                 // リカバリ(Custom)
-                                                m_log.Write(1, string.Format("DataReceiverTargetServer : Custom Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
+                                                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Custom Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
                                                 ZennoTo.WatchdogService.Recoveries.WSRecoveryCustom rc = new ZennoTo.WatchdogService.Recoveries.WSRecoveryCustom(ref WatchdogGlobal.g_log);
                                                 rc.Result.ServerName = (string)pd.InfoList[0];
                                                 rc.Result.ActionName = (string)pd.InfoList[1];
@@ -352,15 +353,15 @@ namespace ZennoTo.WatchdogService.DataTransfer
             }
             catch (ObjectDisposedException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::ReadCallback");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket has been closed. : {0}", e.ToString()), "DataReceiverTargetServer::ReadCallback");
             }
             catch (SocketException e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::ReadCallback");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Socket Error : {0}", e.ToString()), "DataReceiverTargetServer::ReadCallback");
             }
             catch (Exception e)
             {
-                m_log.Write(1, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::ReadCallback");
+                m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : Error : {0}", e.ToString()), "DataReceiverTargetServer::ReadCallback");
             }
             finally
             {

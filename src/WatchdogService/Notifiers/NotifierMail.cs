@@ -52,7 +52,7 @@ namespace ZennoTo.WatchdogService.Notifiers
             }
             catch (Exception ex)
             {
-                this.Log.Write(1, string.Format("{0} (NotifierMail Object) : Error : {1}", this.Name, ex.ToString()), "NotifierMail::Notify");
+                this.Log.Write(Log.ERROR, string.Format("{0} (NotifierMail Object) : Error : {1}", this.Name, ex.ToString()), "NotifierMail::Notify");
             }
         }
 
@@ -248,11 +248,11 @@ namespace ZennoTo.WatchdogService.Notifiers
                     smtp.Close();
                 }
 
-                this.Log.Write(1, string.Format("{0} (NotifierMail Object) : Mail is sent. : Subject={1}", this.Name, subj), "NotifierMail::SendMail");
+                this.Log.Write(Log.ERROR, string.Format("{0} (NotifierMail Object) : Mail is sent. : Subject={1}", this.Name, subj), "NotifierMail::SendMail");
             }
             catch (Exception ex)
             {
-                this.Log.Write(1, string.Format("{0} (NotifierMail Object) : Error : Subject={1} : {2}", this.Name, subj, ex.ToString()), "NotifierMail::SendMail");
+                this.Log.Write(Log.ERROR, string.Format("{0} (NotifierMail Object) : Error : Subject={1} : {2}", this.Name, subj, ex.ToString()), "NotifierMail::SendMail");
             }
         }
     }

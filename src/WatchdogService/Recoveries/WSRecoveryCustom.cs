@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Reflection;
+using ElneBex;
 using ZennoTo.Interop;
 using ZennoTo.BaseComponents;
 using ZennoTo.WatchdogService.Global;
@@ -25,7 +26,7 @@ namespace ZennoTo.WatchdogService.Recoveries
         {
             Name = "Custom";
             Type = RecoveryType.Custom;
-            Log.Write(1, string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}", Name, Type.ToString()), "WSRecoveryCustom::WSRecoveryCustom");
+            Log.Write(Log.ERROR, string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}", Name, Type.ToString()), "WSRecoveryCustom::WSRecoveryCustom");
         }
 
 
@@ -40,7 +41,7 @@ namespace ZennoTo.WatchdogService.Recoveries
         {
             Name = "Custom";
             Type = RecoveryType.Custom;
-            Log.Write(1, string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}", Name, Type.ToString()), "WSRecoveryCustom::WSRecoveryCustom");
+            Log.Write(Log.ERROR, string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}", Name, Type.ToString()), "WSRecoveryCustom::WSRecoveryCustom");
         }
 
 
@@ -73,19 +74,19 @@ namespace ZennoTo.WatchdogService.Recoveries
 
                 if (boolResult)
                 {
-                    Log.Write(1, string.Format("{0} (Recovery Object) : Custom Recovery succeeded. : DLL={1}", Name, (string)infoList[0]), "WSRecoveryCustom::Recover");
+                    Log.Write(Log.ERROR, string.Format("{0} (Recovery Object) : Custom Recovery succeeded. : DLL={1}", Name, (string)infoList[0]), "WSRecoveryCustom::Recover");
                     string stringInfo = Name + "|";
                     WatchdogGlobal.WriteResult(ActionResultType.RecoveryCompletion, 0, stringInfo, Result, ActionResult, ref WatchdogGlobal.g_log);
                 }
                 else
                 {
-                    Log.Write(1, string.Format("{0} (Recovery Object) : Custom Recovery failed. : DLL={1}", Name, (string)infoList[0]), "WSRecoveryCustom::Recover");
+                    Log.Write(Log.ERROR, string.Format("{0} (Recovery Object) : Custom Recovery failed. : DLL={1}", Name, (string)infoList[0]), "WSRecoveryCustom::Recover");
                     throw new Exception("カスタムリカバリーが失敗しました。");
                 }
             }
             catch (Exception e)
             {
-                Log.Write(1, string.Format("{0} (Recovery Object) : Error : {1}", Name, e.ToString()), "WSRecoveryCustom::Recover");
+                Log.Write(Log.ERROR, string.Format("{0} (Recovery Object) : Error : {1}", Name, e.ToString()), "WSRecoveryCustom::Recover");
                 string stringInfo = Name + "|";
                 stringInfo += string.Format("理由: {0}", e.Message.Replace("\r\n", "\\r\\n"));
                 WatchdogGlobal.WriteResult(ActionResultType.RecoveryFailure, 0L, stringInfo, Result, ActionResult, ref WatchdogGlobal.g_log);

@@ -26,7 +26,7 @@ namespace ZennoTo.WatchdogService.Recoveries
             this.Name = "Reboot";
             this.Type = RecoveryType.Reboot;
             // ログ
-            this.Log.Write(1,
+            this.Log.Write(Log.ERROR,
                 string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}",
                 this.Name, this.Type.ToString()), "WSRecoveryReboot::WSRecoveryReboot");
         }
@@ -42,7 +42,7 @@ namespace ZennoTo.WatchdogService.Recoveries
             this.Name = "Reboot";
             this.Type = RecoveryType.Reboot;
             // ログ
-            this.Log.Write(1,
+            this.Log.Write(Log.ERROR,
                 string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}",
                 this.Name, this.Type.ToString()), "WSRecoveryReboot::WSRecoveryReboot");
         }
@@ -64,7 +64,7 @@ namespace ZennoTo.WatchdogService.Recoveries
                 Process.Start(psi);
 
 				// ログ
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Recovery Object) : Server will be rebooted.",
 					this.Name), "WSRecoveryReboot::Recover");
 
@@ -89,7 +89,7 @@ namespace ZennoTo.WatchdogService.Recoveries
 			catch (Exception ex)
 			{
 				// ログ
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Recovery Object) : Error : {1}",
 					this.Name, ex.ToString()), "WSRecoveryReboot::Recover");
 

@@ -27,7 +27,7 @@ namespace ZennoTo.WatchdogService.Recoveries
             this.Name = "ServiceRestart";
             this.Type = RecoveryType.ServiceRestart;
             // ログ
-            this.Log.Write(1,
+            this.Log.Write(Log.ERROR,
                 string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}",
                 this.Name, this.Type.ToString()), "WSRecoveryServiceRestart::WSRecoveryServiceRestart");
         }
@@ -43,7 +43,7 @@ namespace ZennoTo.WatchdogService.Recoveries
             this.Name = "ServiceRestart";
             this.Type = RecoveryType.ServiceRestart;
             // ログ
-            this.Log.Write(1,
+            this.Log.Write(Log.ERROR,
                 string.Format("{0} (Recovery Object) : Recovery is instantiated. : Type={1}",
                 this.Name, this.Type.ToString()), "WSRecoveryServiceRestart::WSRecoveryServiceRestart");
         }
@@ -87,7 +87,7 @@ namespace ZennoTo.WatchdogService.Recoveries
                 }
 
 				// ログ
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Recovery Object) : Service has been started. : ServiceName={1}",
 					this.Name, (string)infoList[0]), "WSRecoveryServiceRestart::Recover");
 
@@ -99,7 +99,7 @@ namespace ZennoTo.WatchdogService.Recoveries
 			catch (Exception ex)
 			{
 				// ログ
-				this.Log.Write(1,
+				this.Log.Write(Log.ERROR,
 					string.Format("{0} (Recovery Object) : Error : {1}",
 					this.Name, ex.ToString()), "WSRecoveryServiceRestart::Recover");
 
