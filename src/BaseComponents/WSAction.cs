@@ -265,7 +265,7 @@ namespace ZennoTo.BaseComponents
 
 					if (WatchdogGlobal.g_serviceActionDirection == ActionDirection.Active)
 					{
-                        if (this.Result.Notifier == 1 && WatchdogGlobal.g_mailEnabled == 1)
+                        if (this.Result.Notifier == (int)FlagType.Enable && WatchdogGlobal.g_mailEnabled == (int)FlagType.Enable)
                         {
                             // Notifier
                             WatchdogGlobal.g_notifierMail.Notify(this.Result);
@@ -318,7 +318,7 @@ namespace ZennoTo.BaseComponents
 											recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
 
 										// Notifier
-										if (WatchdogGlobal.g_mailEnabled == 1)
+										if (WatchdogGlobal.g_mailEnabled == (int)FlagType.Enable)
 										{
                                             WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}
@@ -351,7 +351,7 @@ namespace ZennoTo.BaseComponents
 											recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
 
 										// Notifier
-										if (WatchdogGlobal.g_mailEnabled == 1)
+										if (WatchdogGlobal.g_mailEnabled == (int)FlagType.Enable)
 										{
                                             WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}
@@ -370,7 +370,7 @@ namespace ZennoTo.BaseComponents
 											recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
 
 										// Notifier
-										if (WatchdogGlobal.g_mailEnabled == 1)
+										if (WatchdogGlobal.g_mailEnabled == (int)FlagType.Enable)
 										{
                                             WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}
@@ -393,7 +393,7 @@ namespace ZennoTo.BaseComponents
 											recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
 
 										// Notifier
-										if (WatchdogGlobal.g_mailEnabled == 1)
+										if (WatchdogGlobal.g_mailEnabled == (int)FlagType.Enable)
 										{
                                             WatchdogGlobal.g_notifierMail.Notify(this.Result);
 										}

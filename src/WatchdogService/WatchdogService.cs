@@ -1038,7 +1038,7 @@ namespace WatchdogService
 				
 				while (true) {
 					serverThread.StartChecked();
-					if (faultEvent.WaitOne(-1, false) && !m_serverStopRequest) {
+					if (faultEvent.WaitOne(Timeout.Infinite, false) && !m_serverStopRequest) {
 						Thread.Sleep(100);
 						serverThread.StopChecked();
 						WatchdogGlobal.g_log.Write((int)(WatchdogGlobal.LogType.Normal), 

@@ -136,7 +136,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                 ss2.WorkSocket = ss;
 
                 // 受信開始
-                ss.BeginReceive(ss2.Buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
+                ss.BeginReceive(ss2.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
             }
             catch (ObjectDisposedException e)
             {
@@ -175,7 +175,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                 ss2.WorkSocket = ss;
 
                 // 受信開始
-                ss.BeginReceive(ss2.Buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
+                ss.BeginReceive(ss2.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
             }
             catch (ObjectDisposedException e)
             {
@@ -240,7 +240,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                         if (string.Compare(pd.Version, "v1.0.0") == 0)
                         {
                             // リカバリ実施要求
-                            if (pd.DataType == 1)
+                            if (pd.DataType == (int)ProtocolData.DataTypes.MMRecovery)
                             {
                                 // 受信完了を送信
                                 pSocket.Send(WatchdogGlobal.g_bytesEOFSHA, WatchdogGlobal.g_bytesEOFSHA.Length, SocketFlags.None);
@@ -308,8 +308,8 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                     }
                                 }
                             }
-                            // ログファイル管理要求
-                            else if (pd.DataType == 2)
+                            // パッシブサーバー設定
+                            else if (pd.DataType == (int)ProtocolData.DataTypes.PassiveServerConfig)
                             {
                                 // 受信完了を送信
                                 pSocket.Send(WatchdogGlobal.g_bytesEOFSHA, WatchdogGlobal.g_bytesEOFSHA.Length, SocketFlags.None);
@@ -346,7 +346,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                     else
                     {
                         // 再受信
-                        pSocket.BeginReceive(ss.Buffer, 0, 1024, SocketFlags.None, new AsyncCallback(ReadCallback), ss);
+                        pSocket.BeginReceive(ss.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), ss);
                         receiving = true;
                     }
                 }
