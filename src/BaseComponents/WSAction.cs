@@ -288,11 +288,11 @@ namespace ZennoTo.BaseComponents
 									try
 									{
 										// 前段リカバリ
-										string recoveryInfo = this.Recovery.Name.ToString() + "|";
+										string recoveryInfo = this.Recovery.Name + "|";
 										switch (this.Recovery.Type)
 										{
                                             case RecoveryType.Reboot:
-                                                recoveryInfo += string.Format("OSの再起動を行います。");
+                                                recoveryInfo += "OSの再起動を行います。";
 												break;
 
 											case RecoveryType.ProcessStart:
@@ -345,7 +345,7 @@ namespace ZennoTo.BaseComponents
 											this.Name, this.TargetServer.Name, ode.ToString()), "WSAction::DoLoop");
 
 										// WriteResult()
-										string recoveryInfo = this.Recovery.Name.ToString() + "|";
+										string recoveryInfo = this.Recovery.Name + "|";
 										recoveryInfo += string.Format("理由: {0}", ode.Message.Replace("\r\n", "\\r\\n"));
 										WatchdogGlobal.WriteResult(ActionResultType.RecoveryFailure, 0,
 											recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
@@ -364,7 +364,7 @@ namespace ZennoTo.BaseComponents
 											this.Name, this.TargetServer.Name, se.ToString()), "WSAction::DoLoop");
 
 										// WriteResult()
-										string recoveryInfo = this.Recovery.Name.ToString() + "|";
+										string recoveryInfo = this.Recovery.Name + "|";
 										recoveryInfo += string.Format("理由: {0}", se.Message.Replace("\r\n", "\\r\\n"));
 										WatchdogGlobal.WriteResult(ActionResultType.RecoveryFailure, 0,
 											recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
@@ -387,7 +387,7 @@ namespace ZennoTo.BaseComponents
 											this.Name, this.TargetServer.Name, ex.ToString()), "WSAction::DoLoop");
 
 										// WriteResult()
-										string recoveryInfo = this.Recovery.Name.ToString() + "|";
+										string recoveryInfo = this.Recovery.Name + "|";
 										recoveryInfo += string.Format("理由: {0}", ex.Message.Replace("\r\n", "\\r\\n"));
 										WatchdogGlobal.WriteResult(ActionResultType.RecoveryFailure, 0,
 											recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
@@ -421,12 +421,12 @@ namespace ZennoTo.BaseComponents
 								try
 								{
 									// 前段リカバリ
-									string recoveryInfo = this.Recovery.Name.ToString() + "|";
+									string recoveryInfo = this.Recovery.Name + "|";
 									ArrayList infoList = new ArrayList();
 									switch (this.Recovery.Type)
 									{
                                         case RecoveryType.Reboot:
-                                            recoveryInfo += string.Format("OSの再起動を行います。");
+                                            recoveryInfo += "OSの再起動を行います。";
                                             WatchdogGlobal.WriteResult(ActionResultType.Recovery, 0,
                                                 recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                                             WsrReboot recReboot = new WsrReboot(this.Result, this.ActionResult,
@@ -502,7 +502,7 @@ namespace ZennoTo.BaseComponents
 										this.Name, this.TargetServer.Name, ex.ToString()), "WSAction::DoLoop");
 
 									// WriteResult()
-									string recoveryInfo = this.Recovery.Name.ToString() + "|";
+									string recoveryInfo = this.Recovery.Name + "|";
 									recoveryInfo += string.Format("理由: {0}", ex.Message.Replace("\r\n", "\\r\\n"));
 									WatchdogGlobal.WriteResult(ActionResultType.RecoveryFailure, 0,
 										recoveryInfo, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);

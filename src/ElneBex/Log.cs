@@ -326,7 +326,7 @@ namespace ElneBex
                     {
                         if (sw != null)
                         {
-                            ((IDisposable)sw).Dispose();
+                            sw.Dispose();
                         }
                         m_mutex.ReleaseMutex();
                     }
@@ -379,7 +379,7 @@ namespace ElneBex
                     {
                         if (sw != null)
                         {
-                            ((IDisposable)sw).Dispose();
+                            sw.Dispose();
                         }
                         m_mutex.ReleaseMutex();
                     }

@@ -203,7 +203,7 @@ namespace WatchdogService
 					m_watchdogResult.WriteResult(m_watchdogResultGeneral);
 					DeleteOldActionResults();
 				} while (!m_eventThreadTSAdminStopRequest.WaitOne(
-						(int)(m_serverConfig.WatchdogService.PollingInterval), false));
+						m_serverConfig.WatchdogService.PollingInterval, false));
 				
 				StopAllServersChecked();
 				m_eventThreadTSAdminEnd.Set();
@@ -482,7 +482,7 @@ namespace WatchdogService
 											"Type={1}, Name={2}, Validity={3}, CheckInterval={4}ms, Direction={5}, Recovery={6}, " +
 											"LastUpdate={7}, ThresholdCount={8}",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),
@@ -499,7 +499,7 @@ namespace WatchdogService
 											"Type={1}, Name={2}, Validity={3}, CheckInterval={4}ms, Direction={5}, Recovery={6}, " +
 											"LastUpdate={7}, ThresholdCount={8}, PortNumber={9}",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),
@@ -517,7 +517,7 @@ namespace WatchdogService
 											"Type={1}, Name={2}, Validity={3}, CheckInterval={4}ms, Direction={5}, Recovery={6}, " +
 											"LastUpdate={7}, ThresholdCount={8}, URL={9}",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),
@@ -536,7 +536,7 @@ namespace WatchdogService
 											"LastUpdate={7}, ThresholdCount={8}, DSN={9}, User={10}, ConnectionOnly={11}, Table={12}, " +
 											"ConnectionTimeout={13}s, CommandTimeout={14}s",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),
@@ -559,7 +559,7 @@ namespace WatchdogService
 											"Type={1}, Name={2}, Validity={3}, CheckInterval={4}ms, Direction={5}, Recovery={6}, " +
 											"LastUpdate={7}, ThresholdCount={8}, CPUThreshold={9}, RAMThreshold={10}, HDDThreshold={11}",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),
@@ -582,7 +582,7 @@ namespace WatchdogService
 											"ConnectionTimeout={16}s, CommandTimeout={17}s, InitialTimeSpan={18}m, " +
 											"RecoveryTriggerInformation={19}",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),
@@ -610,7 +610,7 @@ namespace WatchdogService
 											"Type={1}, Name={2}, Validity={3}, CheckInterval={4}ms, Direction={5}, Recovery={6}, " +
 											"LastUpdate={7}, Process={8}, Number={9}",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),
@@ -628,7 +628,7 @@ namespace WatchdogService
 											"Type={1}, Name={2}, Validity={3}, CheckInterval={4}ms, Direction={5}, Recovery={6}, " +
 											"LastUpdate={7}, ThresholdCount={8}, DLL={9}, ClassName={10}",
 											serverinfo.Name,
-											action.Type.ToString().ToString(),
+											action.Type.ToString(),
 											action.Name,
 											action.Validity.ToString(),
 											action.CheckInterval.ToString(),

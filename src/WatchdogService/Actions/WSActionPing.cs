@@ -122,7 +122,7 @@ namespace ZennoTo.WatchdogService.Actions
 
                     // RoundtripTime in milliseconds becomes the response time. Failures below
                     // report 0.
-                    WatchdogGlobal.WriteResult(ActionResultType.Success, reply.RoundtripTime, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                    WatchdogGlobal.WriteResult(ActionResultType.Success, reply.RoundtripTime, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                 }
                 else // エラー時
                 {
@@ -140,12 +140,12 @@ namespace ZennoTo.WatchdogService.Actions
                     // to 0, so the next failure counts as one again.
                     if (m_internalThresholdCount != this.ThresholdCount)
                     {
-                        WatchdogGlobal.WriteResult(ActionResultType.Failure, (long)0, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                        WatchdogGlobal.WriteResult(ActionResultType.Failure, 0, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                     }
                     else
                     {
                         m_internalThresholdCount = 0;
-                        WatchdogGlobal.WriteResult(ActionResultType.CompleteFailure, (long)0, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                        WatchdogGlobal.WriteResult(ActionResultType.CompleteFailure, 0, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                     }
                 }
             }
@@ -163,7 +163,7 @@ namespace ZennoTo.WatchdogService.Actions
 
                 string info = string.Format("実行時エラー: {0}", e.Message.Replace("\r\n", @"\r\n"));
 
-                WatchdogGlobal.WriteResult(ActionResultType.NotificationOnly, (long)0, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                WatchdogGlobal.WriteResult(ActionResultType.NotificationOnly, 0, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
             }
         }
     }

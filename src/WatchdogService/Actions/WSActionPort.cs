@@ -79,7 +79,7 @@ namespace ZennoTo.WatchdogService.Actions
 
 				IPAddress ipAddress = null;
 
-				if (TargetServer.IPAddressType == (byte)TargetServerIPAddressType.Auto)
+				if (TargetServer.IPAddressType == (int)TargetServerIPAddressType.Auto)
 				{
 					socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -119,7 +119,7 @@ namespace ZennoTo.WatchdogService.Actions
 					}
 				}
 
-				if (TargetServer.IPAddressType == (byte)TargetServerIPAddressType.IPv6)
+				if (TargetServer.IPAddressType == (int)TargetServerIPAddressType.IPv6)
 				{
 					socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Diagnostics;
 using ElneBex;
@@ -78,7 +77,7 @@ namespace ZennoTo.WatchdogService.Actions
                     }
                 }
                 Process[] aProcess = System.Diagnostics.Process.GetProcessesByName(stringProcessName);
-                int nNumberOfProcesses = aProcess.Count<Process>();
+                int nNumberOfProcesses = aProcess.Length;
 
                 sw.Stop();
 

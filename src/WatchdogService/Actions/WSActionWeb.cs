@@ -92,10 +92,9 @@ namespace ZennoTo.WatchdogService.Actions
                 // 要求に関連付けられている、ネットワーク認証要求
                 httpWeb.Credentials = CredentialCache.DefaultCredentials;
                 // 要求に関連付けられているキャッシュの動作
-                HttpRequestCachePolicy HTTPRCP = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);                
                 // NoCacheNoStore makes each check reach the server instead of being answered from
                 // a local cache. The logged IsFromCache value shows whether that held.
-                httpWeb.CachePolicy = HTTPRCP;
+                httpWeb.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
 
                 // GetResponse throws a WebException for error status codes such as 404 or 500 as
                 // well as for network failures, so all of these count as failures in the catch
@@ -124,7 +123,7 @@ namespace ZennoTo.WatchdogService.Actions
                     // backslash, r, n instead of a real line break, which keeps it on one line.
                     string info = string.Format(@"URL: {0}\r\n正常に応答しました。", this.URL);
 
-                    WatchdogGlobal.WriteResult(ActionResultType.Success, stopWatch.ElapsedMilliseconds, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                    WatchdogGlobal.WriteResult(ActionResultType.Success, stopWatch.ElapsedMilliseconds, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                 }
                 catch (Exception e) when (!(e is ThreadAbortException))
                 {
@@ -150,12 +149,12 @@ namespace ZennoTo.WatchdogService.Actions
                     // starts again at one.
                     if (m_internalThresholdCount != this.ThresholdCount)
                     {
-                        WatchdogGlobal.WriteResult(ActionResultType.Failure, (long)0, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                        WatchdogGlobal.WriteResult(ActionResultType.Failure, 0, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                     }
                     else
                     {
                         m_internalThresholdCount = 0;
-                        WatchdogGlobal.WriteResult(ActionResultType.CompleteFailure, (long)0, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                        WatchdogGlobal.WriteResult(ActionResultType.CompleteFailure, 0, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
                     }
                 }
             }
@@ -174,7 +173,7 @@ namespace ZennoTo.WatchdogService.Actions
 
                 string info = string.Format(@"URL: {0}\r\n実行時エラー: {1}", this.URL, e.Message.Replace("\r\n", @"\r\n"));
 
-                WatchdogGlobal.WriteResult(ActionResultType.NotificationOnly, (long)0, info, this.Result, this.ActionResult, ref ZennoTo.WatchdogService.Global.WatchdogGlobal.g_log);
+                WatchdogGlobal.WriteResult(ActionResultType.NotificationOnly, 0, info, this.Result, this.ActionResult, ref WatchdogGlobal.g_log);
             }
         }
     }

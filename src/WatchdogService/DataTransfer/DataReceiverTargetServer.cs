@@ -331,7 +331,7 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                     {
                                         if (sw != null)
                                         {
-                                            ((IDisposable)sw).Dispose();
+                                            sw.Dispose();
                                         }
                                         mutex.ReleaseMutex();
                                         mutex.Close();

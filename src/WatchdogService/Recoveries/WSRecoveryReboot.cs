@@ -94,7 +94,7 @@ namespace ZennoTo.WatchdogService.Recoveries
 					this.Name, ex.ToString()), "WSRecoveryReboot::Recover");
 
 				// WriteResult()
-				string recoveryInfo = this.Name.ToString() + "|";
+				string recoveryInfo = this.Name + "|";
 				recoveryInfo += string.Format("理由: {0}", ex.Message.Replace("\r\n", "\\r\\n"));
                 Global.WatchdogGlobal.WriteResult(ActionResultType.RecoveryFailure, 0,
                     recoveryInfo, this.Result, this.ActionResult, ref Global.WatchdogGlobal.g_log);

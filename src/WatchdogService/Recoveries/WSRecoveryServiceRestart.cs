@@ -92,7 +92,7 @@ namespace ZennoTo.WatchdogService.Recoveries
 					this.Name, (string)infoList[0]), "WSRecoveryServiceRestart::Recover");
 
 				// WriteResult()
-				string recoveryInfo = this.Name.ToString() + "|";
+				string recoveryInfo = this.Name + "|";
                 Global.WatchdogGlobal.WriteResult(ActionResultType.RecoveryCompletion, 0,
                     recoveryInfo, this.Result, this.ActionResult, ref Global.WatchdogGlobal.g_log);
 			}
@@ -104,7 +104,7 @@ namespace ZennoTo.WatchdogService.Recoveries
 					this.Name, ex.ToString()), "WSRecoveryServiceRestart::Recover");
 
 				// WriteResult()
-				string recoveryInfo = this.Name.ToString() + "|";
+				string recoveryInfo = this.Name + "|";
 				recoveryInfo += string.Format("理由: {0}", ex.Message.Replace("\r\n", "\\r\\n"));
                 Global.WatchdogGlobal.WriteResult(ActionResultType.RecoveryFailure, 0,
                     recoveryInfo, this.Result, this.ActionResult, ref Global.WatchdogGlobal.g_log);
