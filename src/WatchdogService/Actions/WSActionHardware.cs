@@ -59,19 +59,19 @@ namespace ZennoTo.WatchdogService.Actions
                 PerformanceCounter pcCpuLoad = new PerformanceCounter("Processor", "% Processor Time", "_Total", true);
 
                 //CPU使用率を取得する為に、最初の初回は捨てる
-                float firstCPUValue = pcCpuLoad.NextValue();
+                float usedCpuPercent = pcCpuLoad.NextValue();
 
                 //ウエイト
                 System.Threading.Thread.Sleep(100);
 
                 //CPU使用率を取得する為に、少し待つ
-                firstCPUValue = pcCpuLoad.NextValue();
+                usedCpuPercent = pcCpuLoad.NextValue();
 
                 //ウエイト
                 System.Threading.Thread.Sleep(100);
 
                 //再度CPU使用率を取得する
-                firstCPUValue = pcCpuLoad.NextValue();
+                usedCpuPercent = pcCpuLoad.NextValue();
                 pcCpuLoad.Close();
 
                 //メモリ使用率を計測する
@@ -104,11 +104,11 @@ namespace ZennoTo.WatchdogService.Actions
                 stopWatch.Stop();
 
                 Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : CPU Utilization : {2:f}%",
-                                            Name, TargetServer.Name, firstCPUValue), "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
+                                            Name, TargetServer.Name, usedCpuPercent), "WSActionHardware::" + System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
                 //詳細情報格納用
                 string strDetail = "CPU使用率: " + string.Format("{0:f}% (閾値: " + CPUThreshold.ToString() + "%)",
-                                                                 firstCPUValue) + @"\r\n";
+                                                                 usedCpuPercent) + @"\r\n";
 
                 Log.Write(Log.ERROR, string.Format("{0} (Hardware Object) in {1} (TargetServer Object) : RAM Utilization : {2:f}% ({3} / {4})",
                                             Name, TargetServer.Name, usedRamPercent, GetSizeWithUnit(usedRam), GetSizeWithUnit(totalRam)),
@@ -135,7 +135,7 @@ namespace ZennoTo.WatchdogService.Actions
                     }
                 }
 
-                if (firstCPUValue <= CPUThreshold && usedRamPercent <= RAMThreshold && !isDriveThresholdReached)
+                if (usedCpuPercent <= CPUThreshold && usedRamPercent <= RAMThreshold && !isDriveThresholdReached)
                 {
                     //OK
                     //連続失敗カウンタをクリア
@@ -154,7 +154,7 @@ namespace ZennoTo.WatchdogService.Actions
                     //NOT OK
 
                     //CPU使用率
-                    if (firstCPUValue > CPUThreshold)
+                    if (usedCpuPercent > CPUThreshold)
                     {
                         //連続失敗カウンタを加える
                         m_internalCPUThresholdCount++;

@@ -121,22 +121,22 @@ namespace ZennoTo.WatchdogService.DataTransfer
         {
             try
             {
-                Socket so = (Socket)ar.AsyncState;
-                Socket ss;
+                Socket listener = (Socket)ar.AsyncState;
+                Socket socket;
                 try
                 {
-                    ss = so.EndAccept(ar);
+                    socket = listener.EndAccept(ar);
                 }
                 finally
                 {
                     // 待ち受け(再設定)、受け付けに失敗しても次の接続を待ち受ける
-                    m_socketV4.BeginAccept(new AsyncCallback(AcceptCallbackV4), so);
+                    m_socketV4.BeginAccept(new AsyncCallback(AcceptCallbackV4), listener);
                 }
-                SocketState ss2 = new SocketState();
-                ss2.WorkSocket = ss;
+                SocketState state = new SocketState();
+                state.WorkSocket = socket;
 
                 // 受信開始
-                ss.BeginReceive(ss2.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
+                socket.BeginReceive(state.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), state);
             }
             catch (ObjectDisposedException e)
             {
@@ -160,22 +160,22 @@ namespace ZennoTo.WatchdogService.DataTransfer
         {
             try
             {
-                Socket so = (Socket)ar.AsyncState;
-                Socket ss;
+                Socket listener = (Socket)ar.AsyncState;
+                Socket socket;
                 try
                 {
-                    ss = so.EndAccept(ar);
+                    socket = listener.EndAccept(ar);
                 }
                 finally
                 {
                     // 待ち受け(再設定)、受け付けに失敗しても次の接続を待ち受ける
-                    m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), so);
+                    m_socketV6.BeginAccept(new AsyncCallback(AcceptCallbackV6), listener);
                 }
-                SocketState ss2 = new SocketState();
-                ss2.WorkSocket = ss;
+                SocketState state = new SocketState();
+                state.WorkSocket = socket;
 
                 // 受信開始
-                ss.BeginReceive(ss2.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), ss2);
+                socket.BeginReceive(state.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), state);
             }
             catch (ObjectDisposedException e)
             {
@@ -202,17 +202,17 @@ namespace ZennoTo.WatchdogService.DataTransfer
             {
                 string strConText = string.Empty;
 
-                SocketState ss = (SocketState)ar.AsyncState;
-                Socket pSocket = ss.WorkSocket;
+                SocketState state = (SocketState)ar.AsyncState;
+                Socket pSocket = state.WorkSocket;
                 int nReadSize = pSocket.EndReceive(ar);		        // 受信
 
                 if (nReadSize > 0)
                 {
                     // 受信済みデータの後ろに byte[]のデータを .Net 形式の文字列に変換して追加
-                    ss.Contents.Append(BitConverter.ToString(ss.Buffer, 0, nReadSize).ToLower().Replace("-", ""));
+                    state.Contents.Append(BitConverter.ToString(state.Buffer, 0, nReadSize).ToLower().Replace("-", ""));
 
                     // 追加されたデータを受信・処理済みデータを含めたデータ(現在受信しているデータ)全てを取得
-                    strConText = ss.Contents.ToString();
+                    strConText = state.Contents.ToString();
 
                     if (strConText.IndexOf(WatchdogGlobal.g_stringEOFSHA) != -1)
                     {
@@ -282,13 +282,13 @@ namespace ZennoTo.WatchdogService.DataTransfer
                                             {
                                                 // リカバリ(ServiceRestart)
                                                 m_log.Write(Log.ERROR, string.Format("DataReceiverTargetServer : ServiceRestart Recovery Request is received. : Action={0}", (string)pd.InfoList[1]), "DataReceiverTargetServer::ReadCallback");
-                                                ZennoTo.WatchdogService.Recoveries.WSRecoveryServiceRestart rps = new ZennoTo.WatchdogService.Recoveries.WSRecoveryServiceRestart(ref WatchdogGlobal.g_log);
-                                                rps.Result.ServerName = (string)pd.InfoList[0];
-                                                rps.Result.ActionName = (string)pd.InfoList[1];
-                                                rps.Result.ActionType = (ZennoTo.BaseComponents.ActionType)Convert.ToInt32((string)pd.InfoList[2]);
-                                                rps.Result.ActionDirection = (ZennoTo.BaseComponents.ActionDirection)Convert.ToInt32((string)pd.InfoList[3]);
+                                                ZennoTo.WatchdogService.Recoveries.WSRecoveryServiceRestart rsr = new ZennoTo.WatchdogService.Recoveries.WSRecoveryServiceRestart(ref WatchdogGlobal.g_log);
+                                                rsr.Result.ServerName = (string)pd.InfoList[0];
+                                                rsr.Result.ActionName = (string)pd.InfoList[1];
+                                                rsr.Result.ActionType = (ZennoTo.BaseComponents.ActionType)Convert.ToInt32((string)pd.InfoList[2]);
+                                                rsr.Result.ActionDirection = (ZennoTo.BaseComponents.ActionDirection)Convert.ToInt32((string)pd.InfoList[3]);
                                                 pd.InfoList.RemoveRange(0, 4);
-                                                rps.Recover(pd.InfoList);
+                                                rsr.Recover(pd.InfoList);
                                             }
                                             break;
 
@@ -341,12 +341,12 @@ namespace ZennoTo.WatchdogService.DataTransfer
                         }
 
                         // バッファをクリア
-                        ss.Contents.Length = 0;
+                        state.Contents.Length = 0;
                     }
                     else
                     {
                         // 再受信
-                        pSocket.BeginReceive(ss.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), ss);
+                        pSocket.BeginReceive(state.Buffer, 0, SocketState.BufferSize, SocketFlags.None, new AsyncCallback(ReadCallback), state);
                         receiving = true;
                     }
                 }

@@ -1,7 +1,7 @@
 /*
  * Carries the state of one recovery across a service restart as a single XML file under the common
- * application data folder. WriteResult serializes a RecoveryHandoverGeneral to the file, creating
- * the folder first. ReadRecoveryHandover later looks for the recoveryHandover element and
+ * application data folder. WriteRecoveryHandover serializes a RecoveryHandoverGeneral to the file,
+ * creating the folder first. ReadRecoveryHandover later looks for the recoveryHandover element and
  * deserializes it. The reader returns null for a missing file, a file without that element, or any
  * read error, so callers must treat null as meaning no handover.
  */
@@ -71,7 +71,7 @@ namespace ZennoTo.WatchdogService.Recoveries
 
                 using (XmlReader reader = XmlReader.Create(handoverPath, settings))
                 {
-                    XmlSerializer currentStatusXS = new XmlSerializer(typeof(RecoveryHandoverGeneral));
+                    XmlSerializer handoverGeneralXS = new XmlSerializer(typeof(RecoveryHandoverGeneral));
 
                     // The whole document is scanned, so if the element appears more than once, the
                     // last one deserialized wins.
@@ -81,7 +81,7 @@ namespace ZennoTo.WatchdogService.Recoveries
                         {
                             if (reader.LocalName.ToUpper() == "recoveryHandover".ToUpper())
                             {
-                                deserializedObject = currentStatusXS.Deserialize(reader) as RecoveryHandoverGeneral;
+                                deserializedObject = handoverGeneralXS.Deserialize(reader) as RecoveryHandoverGeneral;
                             }
                         }
                     }
@@ -102,7 +102,7 @@ namespace ZennoTo.WatchdogService.Recoveries
         /// Recoveryの処理状態を引継ぎ用ファイルに出力します。
         /// </summary>
         /// <param name="recoveryHandover">Recovery の処理状態の情報。</param>
-        public void WriteResult(RecoveryHandoverGeneral recoveryHandover)
+        public void WriteRecoveryHandover(RecoveryHandoverGeneral recoveryHandover)
         {
             string handoverPath = Path.Combine(this.FolderPath, this.FileName);
 

@@ -83,7 +83,7 @@ namespace ZennoTo.WatchdogService.Recoveries
                     // 引継ぎ情報書き込み
                     RecoveryHandover writer = new RecoveryHandover();
                     writer.FileName = "reboot.request";
-                    writer.WriteResult(handover);
+                    writer.WriteRecoveryHandover(handover);
                 }
 			}
 			catch (Exception ex)
