@@ -145,8 +145,7 @@ namespace ElneBex
                     string stringLevel = nodeList[0].InnerText;
                     try
                     {
-                        int nLevel = Int32.Parse(stringLevel, System.Globalization.NumberStyles.None);
-                        m_level = nLevel;
+                        m_level = Int32.Parse(stringLevel, System.Globalization.NumberStyles.None);
                     }
                     catch
                     {
@@ -159,8 +158,7 @@ namespace ElneBex
                     string stringRotation = nodeList[0].InnerText;
                     try
                     {
-                        bool boolRotation = Boolean.Parse(stringRotation);
-                        m_rotation = boolRotation;
+                        m_rotation = Boolean.Parse(stringRotation);
                     }
                     catch
                     {
@@ -191,8 +189,7 @@ namespace ElneBex
                     string stringMaxFileSize = nodeList[0].InnerText;
                     try
                     {
-                        long longMaxFileSize = Int64.Parse(stringMaxFileSize, System.Globalization.NumberStyles.None);
-                        m_maxFileSize = longMaxFileSize;
+                        m_maxFileSize = Int64.Parse(stringMaxFileSize, System.Globalization.NumberStyles.None);
                     }
                     catch
                     {
